@@ -1,0 +1,6 @@
+namespace GlassVideoPlayer.Platform.Devices;
+internal sealed record AldavelDeviceIdentity(
+    string Fingerprint,
+    string Source,
+    string? InstallationId,
+    bool HardwareBound);

@@ -1,0 +1,8 @@
+using GlassVideoPlayer.Platform;
+
+namespace GlassVideoPlayer.Platform.Devices;
+
+internal interface IDeviceIdentity
+{
+    AldavelDeviceIdentity GetIdentity(string protectedInstallationId);
+}

@@ -1,0 +1,35 @@
+namespace GlassVideoPlayer.Platform;
+
+internal sealed record AldavelAccountSnapshot(
+    AldavelAccountStatus Status,
+    string? Email,
+    string? LicenseNumber,
+    int MaxDevices,
+    string? DeviceId,
+    DateTimeOffset? LastSuccessfulSyncAt,
+    string? UserCode,
+    DateTimeOffset? AuthorizationExpiresAt,
+    Uri? VerificationUri,
+    string? ErrorCode,
+    bool HardwareBound,
+    Uri ApiBaseUri)
+{
+    public bool HasValidOfflineLicense =>
+        Status is AldavelAccountStatus.Offline or AldavelAccountStatus.Unavailable &&
+        !string.IsNullOrWhiteSpace(LicenseNumber);
+
+    public static AldavelAccountSnapshot SignedOut(Uri apiBaseUri)
+        => new(
+            AldavelAccountStatus.SignedOut,
+            null,
+            null,
+            0,
+            null,
+            null,
+            null,
+            null,
+            null,
+            null,
+            false,
+            apiBaseUri);
+}
