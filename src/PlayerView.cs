@@ -14,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using LibVLCSharp.Shared;
-using Obdebex.Utilities;
 
 namespace GlassVideoPlayer;
 

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using System.Windows.Media.Animation;
 using LibVLCSharp.Shared;
-using GlassVideoPlayer.Localization;
 using GlassVideoPlayer.Platform;
 using GlassVideoPlayer.Platform.Updates;
 using GlassVideoPlayer.Platform.Api;

@@ -1,6 +1,4 @@
 using Microsoft.Win32;
-using GlassVideoPlayer.Models;
-using GlassVideoPlayer.Services;
 using LibVLCSharp.Shared;
 using System;
 using System.Collections.Generic;
