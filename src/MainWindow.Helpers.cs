@@ -851,7 +851,7 @@ public partial class MainWindow : Window
                 3200);
             if (openFolderAfterExport)
             {
-                TryOpenClipExportFolder(Path.GetDirectoryName(output)!);
+                TryOpenExportFolder(Path.GetDirectoryName(output)!);
             }
 
             return true;

@@ -351,6 +351,8 @@ public partial class MainWindow : Window
         _comparisonWipePosition = Math.Clamp(wipePosition, 0d, 1d);
         _comparisonPrimaryMetadata = null;
         _comparisonSecondaryMetadata = null;
+        ComparisonDifferencesPanel.Children.Clear();
+        ComparisonMetadataStatusText.Text = string.Empty;
         _comparisonLoadSerial++;
         _comparisonDriftBreachSamples = 0;
         _comparisonLastSyncUtc = DateTime.MinValue;
@@ -378,7 +380,7 @@ public partial class MainWindow : Window
         ComparisonWipeSlider.Value = _comparisonWipePosition * 100d;
         ApplyComparisonLayout();
         UpdateComparisonUi();
-        ShowControls(sticky: true);
+        ShowControls(true, true);
         UpdateControlVisibilityByMode(true);
 
         try
@@ -482,7 +484,7 @@ public partial class MainWindow : Window
 
         UpdateComparisonUi();
         ComparisonControlPanel.Visibility = Visibility.Visible;
-        ShowControls(sticky: true);
+        ShowControls(true, true);
         RefreshNativeVideoVisibility();
 
         LoadComparisonMetadataAsync(loadSerial, openedFile);
@@ -558,6 +560,7 @@ public partial class MainWindow : Window
         try
         {
             RecreateComparisonSurface();
+            ApplyComparisonLayout();
             ComparisonSurface.SpeedRatio = _rates[_rateIndex];
             ComparisonSurface.Volume = 0;
             ComparisonSurface.IsMuted = true;
@@ -597,6 +600,8 @@ public partial class MainWindow : Window
         _comparisonDurationMs = 0d;
         _comparisonPrimaryMetadata = null;
         _comparisonSecondaryMetadata = null;
+        ComparisonDifferencesPanel.Children.Clear();
+        ComparisonMetadataStatusText.Text = string.Empty;
         _comparisonDriftBreachSamples = 0;
         _comparisonLastHardSeekUtc = DateTime.MinValue;
         _comparisonLastSeekTargetMs = double.NaN;
@@ -655,7 +660,7 @@ public partial class MainWindow : Window
         PlaybackDiagnostics.Info("comparison", "mode.changed", ("mode", mode));
         ApplyComparisonLayout();
         UpdateComparisonUi();
-        ShowControls(sticky: true);
+        ShowControls(true, true);
 
         var modeLabel = mode switch
         {

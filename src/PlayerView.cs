@@ -180,7 +180,7 @@ public partial class MainWindow
                 _failedMediaFiles.Add(failedFile);
             PlaybackDiagnostics.Warning("video", "media.marked-unavailable", ("serial", failedOpenSerial), ("media", PlaybackDiagnostics.DescribeMedia(failedFile)), ("failedCount", _failedMediaFiles.Count));
             ResetSubtitleSession();
-            ExitComparisonMode(show: false, clear: true);
+            ExitComparisonMode(announce: false, clearPendingSwap: true);
             AudioTrackOverlay.Visibility = Visibility.Collapsed;
             ClipExportOverlay.Visibility = Visibility.Collapsed;
             FrameExportOverlay.Visibility = Visibility.Collapsed;
@@ -250,7 +250,7 @@ public partial class MainWindow
 
             if (!preservePendingComparison)
                 ClearPendingComparisonSwap();
-            ExitComparisonMode(show: false, clear: !preservePendingComparison);
+            ExitComparisonMode(announce: false, clearPendingSwap: !preservePendingComparison);
 
             // Save outgoing
             StoreCurrentPlaybackPosition(flush: true);
@@ -282,7 +282,7 @@ public partial class MainWindow
 
             double resumeStartMs = Math.Max(0, startMs);
             bool explicitStart = resumeStartMs > 0;
-            if (resumeStartMs <= 0)
+            if (resumeStartMs <= 0 && !preservePendingComparison)
                 resumeStartMs = ResolveResumePosition(normalizedFile);
 
             _currentFile = normalizedFile;

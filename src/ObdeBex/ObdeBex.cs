@@ -589,7 +589,7 @@ public partial class MainWindow : Window
         AnimateElement(ResetViewButton, visible);
         AnimateElement(PerformanceButton, visible);
         AnimateElement(ComparisonControlPanel, visible && _comparisonActive);
-        AnimateElement(ComparisonWipeLayer, visible && _comparisonActive && _comparisonViewMode is ComparisonViewMode.Wipe or ComparisonViewMode.Toggle);
+        AnimateElement(ComparisonWipeLayer, visible && _comparisonActive && _comparisonViewMode is ComparisonViewMode.VerticalWipe or ComparisonViewMode.HorizontalWipe);
         SubtitleLayer.Margin = visible ? new Thickness(48, 0, 48, 96) : new Thickness(48, 0, 48, 28);
     }
 

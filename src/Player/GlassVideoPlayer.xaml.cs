@@ -151,7 +151,7 @@ namespace GlassVideoPlayer
             }
             _ended = true; _primaryGraphEnded = true; _isPlaying = false;
             PlaybackDiagnostics.Info("video", "playback.ended", ("serial", _openSerial), ("durationMs", _durationMs));
-            PauseComparisonSurface(seekSecondary: false);
+            PauseComparisonSurface(false);
             if (_externalAudioActive) _audioTracks.Stop();
             RemoveSavedPosition(_currentFile);
             SavePlayerSettings();
@@ -216,7 +216,7 @@ namespace GlassVideoPlayer
         private void EnforceProAccessState()
         {
             if (HasProAccess) return;
-            if (_comparisonActive) ExitComparisonMode(restorePrimaryAudio: false, stopSecondaryVideo: true);
+            if (_comparisonActive) ExitComparisonMode(false);
             PerformanceOverlay.Visibility = Visibility.Collapsed;
             ClipExportOverlay.Visibility = Visibility.Collapsed;
             FrameExportOverlay.Visibility = Visibility.Collapsed;

@@ -445,7 +445,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task LoadSubtitleTrackAsync(SubtitleTrackOption track, bool announce = true, bool enableAfterLoad = true)
+    private async Task LoadSubtitleTrackAsync(SubtitleTrackOption track, bool switchTrack = true, bool enableAfterLoad = true)
     {
         if (_currentFile == null || _subtitleLoadInProgress || !track.IsSupported)
         {
@@ -500,7 +500,7 @@ public partial class MainWindow : Window
             UpdateSubtitleUi();
             UpdateSubtitleDisplay();
             PlaybackDiagnostics.Info("subtitle", "track.loaded", ("serial", openSerial), ("source", track.SourceKind), ("cueCount", document.Count), ("enabled", _subtitlesEnabled));
-            if (announce)
+            if (switchTrack)
                 ShowIndicator(Localized("Subtitles · " + LocalizeTrackName(track.Name), "Субтитры · " + LocalizeTrackName(track.Name)), 2400);
         }
         catch (OperationCanceledException)
@@ -516,7 +516,7 @@ public partial class MainWindow : Window
                 failureStatus = track.SourceKind == SubtitleSourceKind.Embedded
                     ? Localized("The track could not be extracted · it may contain image-based subtitles.", "Дорожка не извлеклась · возможно, это графические субтитры.")
                     : Localized("The SRT could not be read · check the file format and encoding.", "SRT не прочитался · проверь формат и кодировку файла.");
-                if (announce)
+                if (switchTrack)
                     ShowIndicator(Localized("Subtitles could not be opened", "Субтитры не открылись"), 2600);
             }
         }
