@@ -145,7 +145,7 @@ public partial class MainWindow : Window
                 "Диагностика не открылась",
                 "Windows не смогла открыть папку журналов.",
                 ex,
-                @"Открой вручную: %APPDATA%\Baromedia\Logs",
+                @"Открой вручную: %APPDATA%\Obdebex\Logs",
                 showDiagnostics: false);
         }
     }
@@ -467,8 +467,8 @@ public partial class MainWindow : Window
         KeyBindingsOverlay.Visibility = Visibility.Collapsed;
         CancelBindingCapture();
         CancelPendingBindingConflict();
-        ShowControls(show: true, pulse: true);
-        UpdateControlVisibilityByMode(isPlaying: true);
+        ShowControls(true, true);
+        UpdateControlVisibilityByMode(true);
         ClipNameTextBox.Focus();
         ClipNameTextBox.SelectAll();
     }

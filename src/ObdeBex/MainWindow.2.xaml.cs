@@ -50,8 +50,8 @@ namespace GlassVideoPlayer
                 _settingsOpenedForProActivation = true;
                 SettingsOverlay.Visibility = Visibility.Visible;
                 _hardInterfaceHidden = false;
-                ShowControls(autoHide: true, refreshVisibilityTimer: true);
-                UpdateControlVisibilityByMode(forceVisible: true);
+                ShowControls(true, true);
+                UpdateControlVisibilityByMode(true);
                 return;
             }
 
@@ -62,7 +62,7 @@ namespace GlassVideoPlayer
             {
                 _settingsOpenedForProActivation = false;
                 SettingsOverlay.Visibility = Visibility.Collapsed;
-                UpdateControlVisibilityByMode(forceVisible: true);
+                UpdateControlVisibilityByMode(true);
                 ShowIndicator(Localized("ObdeBex Pro activated", "ObdeBex Pro активирована"), 2200);
             }
         }

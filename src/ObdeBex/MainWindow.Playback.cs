@@ -312,11 +312,11 @@ public partial class MainWindow
     {
         _hardInterfaceHidden = false;
         PerformanceOverlay.Visibility = Visibility.Visible;
-        ShowControls(forceWindowed: true, activity: true);
+        ShowControls(true, true);
         UpdatePlaybackTelemetry();
         RefreshPerformanceUi();
         LoadPerformanceMetadataAsync();
-        UpdateControlVisibilityByMode(activityHappened: true);
+        UpdateControlVisibilityByMode(true);
     }
 
     private void ClosePerformanceOverlay()
@@ -324,7 +324,7 @@ public partial class MainWindow
         PerformanceOverlay.Visibility = Visibility.Collapsed;
         CancelPerformanceMetadataLoad();
         RefreshPerformanceUi();
-        UpdateControlVisibilityByMode(activityHappened: true);
+        UpdateControlVisibilityByMode(true);
     }
 
     private void RefreshPerformanceUi()

@@ -40,7 +40,7 @@ public partial class MainWindow
         _commandPaletteSelectedIndex = 0;
         CommandPaletteSearchBox.Text = string.Empty;
         RefreshCommandPaletteResults();
-        ShowControls(true, force: true);
+        ShowControls(true, true);
         UpdateControlVisibilityByMode(true);
         Dispatcher.BeginInvoke(new Action(() =>
         {
@@ -520,7 +520,7 @@ public partial class MainWindow
         CancelBindingCapture();
         CancelPendingBindingConflict();
         FileInfoOverlay.Visibility = Visibility.Visible;
-        ShowControls(true, force: true);
+        ShowControls(true, true);
 
         int vlcWidth;
         int vlcHeight;

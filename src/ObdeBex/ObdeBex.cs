@@ -398,7 +398,7 @@ public partial class MainWindow : Window
         {
             if (PresentationSource.FromVisual(this) is HwndSource source)
             {
-                IntPtr monitor = MonitorFromWindow(source.Handle, MONITOR_DEFAULTTONEAREST);
+                IntPtr monitor = MonitorFromWindow(source.Handle, MonitorDefaultToNearest);
                 if (monitor != IntPtr.Zero)
                 {
                     MonitorInfo info = new();
@@ -424,7 +424,7 @@ public partial class MainWindow : Window
         {
             if (PresentationSource.FromVisual(this) is HwndSource source)
             {
-                IntPtr monitor = MonitorFromWindow(source.Handle, MONITOR_DEFAULTTONEAREST);
+                IntPtr monitor = MonitorFromWindow(source.Handle, MonitorDefaultToNearest);
                 if (monitor != IntPtr.Zero)
                 {
                     MonitorInfo info = new();

@@ -193,7 +193,7 @@ public partial class MainWindow : Window
             UpdateAudioTrackUi();
             ShowControls(true, true);
         }
-        UpdateControlVisibilityByMode(animate: true);
+        UpdateControlVisibilityByMode();
     }
 
     private void CycleAudioTrack(int direction)
@@ -371,7 +371,7 @@ public partial class MainWindow : Window
             ShowControls(true, true);
             await EnsureSubtitleDiscoveryAsync();
         }
-        UpdateControlVisibilityByMode(animate: true);
+        UpdateControlVisibilityByMode();
     }
 
     private async Task EnsureSubtitleDiscoveryAsync()
