@@ -44,7 +44,7 @@ public partial class MainWindow
     }
 
     private void ShowUserError(string title, string message, Exception? exception = null,
-        string? recovery = null, bool sourceUnchanged = false)
+        string? recovery = null, bool sourceUnchanged = false, bool showDiagnostics = false, bool announce = true)
     {
         var text = (exception is null ? message : UserFacingErrors.Describe(exception, message)).Trim();
         var details = new System.Text.StringBuilder(UiLocalization.Translate(text, _settings.Language));
@@ -53,9 +53,11 @@ public partial class MainWindow
                 UiLocalization.Translate(recovery.Trim(), _settings.Language)));
         if (sourceUnchanged)
             details.Append("\n\n").Append(UiLocalization.Translate("The source video has not been changed.", _settings.Language));
+        if (showDiagnostics && !string.IsNullOrWhiteSpace(PlaybackDiagnostics.LogDirectory))
+            details.Append("\n\n").Append(Localized("Diagnostic log: ", "Журнал диагностики: ") + PlaybackDiagnostics.LogDirectory);
         PlaybackDiagnostics.Error("ui", "user-error", exception,
             ("title", title), ("hasRecovery", !string.IsNullOrWhiteSpace(recovery)), ("sourceUnchanged", sourceUnchanged));
-        ShowIndicator(title, 2400);
+        if (announce) ShowIndicator(title, 2400);
         System.Windows.MessageBox.Show(details.ToString(), UiLocalization.Translate(title, _settings.Language),
             System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
     }
