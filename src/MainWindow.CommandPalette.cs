@@ -117,7 +117,7 @@ public partial class MainWindow
         Define("file.recycle", "Обрезка и файлы", "Удалить текущее видео в корзину", "Move current video to Recycle Bin", "delete trash remove корзина удалить безопасно", null, null, RecycleCurrentFile);
         Define("file.move.action.1", "Обрезка и файлы", "Переместить в папку-действие 1", "Move to action folder 1", "triage organize folder сортировка папка действие один", null, null, () => MoveCurrentFileToActionFolder(0));
         Define("file.move.action.2", "Обрезка и файлы", "Переместить в папку-действие 2", "Move to action folder 2", "triage organize folder сортировка папка действие два", null, null, () => MoveCurrentFileToActionFolder(1));
-        Define("file.open.baroditor", "Обрезка и файлы", "Открыть исходник в AldavelDitor", "Open source in AldavelDitor", "editor save transform монтаж редактор сохранить преобразование", null, null, OpenCurrentFileInAldavelDitor);
+        Define("file.open.baroditor", "Обрезка и файлы", "Открыть исходник в AldavelDitor", "Open source in AldavelDitor", "editor save transform монтаж редактор сохранить преобразование", null, null, OpenCurrentFileInDorroNia);
 
         _commandPaletteIndex = new CommandPaletteIndex(_bindingDefinitions);
     }

@@ -91,7 +91,7 @@ private Task? _playlistLoadTask;
 private TaskCompletionSource<bool>? _playlistScanRequest;
 private int _playlistNavigationSerial;
 private string? _playlistDirectory;
-private PlaylistSortMode _playlistSortMode = PlaylistSortMode.Filename;
+private PlaylistSortMode _playlistSortMode = PlaylistSortMode.Name;
 private PlaylistSortMode? _appliedPlaylistSortMode;
 private bool _playlistIsLoading;
 private bool _isPlaying;
