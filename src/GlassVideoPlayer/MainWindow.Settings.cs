@@ -10,7 +10,6 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Windows;
 using Microsoft.Win32;
-using GlassVideoPlayer.Media;
 using GlassVideoPlayer.Platform;
 
 namespace GlassVideoPlayer;

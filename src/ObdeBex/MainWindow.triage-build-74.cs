@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Shapes;
-using GlassVideoPlayer.Media;
 using GlassVideoPlayer.Platform;
 using GlassVideoPlayer.Rendering;
 using Microsoft.Win32;

@@ -7,6 +7,8 @@ using System.Text.RegularExpressions;
 
 namespace GlassVideoPlayer;
 
+internal sealed record UiLanguageOption(string Code, string NativeName);
+
 internal static class UiLocalization
 {
     public const string English = "en";

@@ -35,7 +35,7 @@ internal static class UserFacingErrors
         };
     }
 
-    private static bool IsSharingViolation(IOException exception)
+    internal static bool IsSharingViolation(IOException exception)
     {
         int win32Code = exception.HResult & 0xffff;
         return win32Code is 32 or 33;
