@@ -9,8 +9,12 @@ namespace GlassVideoPlayer;
 
 internal static class ExternalProcessRunner
 {
-    public static async Task<BinaryProcessRunResult> RunBinaryAsync(string fileName, string arguments, CancellationToken cancellationToken = default)
+    public static async Task<BinaryProcessRunResult> RunBinaryAsync(string fileName, string arguments, CancellationToken cancellationToken = default,
+        int maximumOutputBytes = int.MaxValue, double overallTimeoutSeconds = 0)
     {
+        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        if (overallTimeoutSeconds > 0) deadline.CancelAfter(TimeSpan.FromSeconds(overallTimeoutSeconds));
+        cancellationToken = deadline.Token;
         Process? process = null;
         try
         {
@@ -23,7 +27,7 @@ internal static class ExternalProcessRunner
             if (!process.Start()) return new BinaryProcessRunResult(false, Array.Empty<byte>(), "Внешний процесс не запустился.");
             using var cancellationRegistration = cancellationToken.Register(() => TryKill(process));
             using var output = new MemoryStream();
-            var outputTask = process.StandardOutput.BaseStream.CopyToAsync(output, cancellationToken);
+            var outputTask = CopyLimitedAsync(process, output, maximumOutputBytes, cancellationToken);
             var errorTask = process.StandardError.ReadToEndAsync();
             var cancelled = false;
             try
@@ -44,6 +48,7 @@ internal static class ExternalProcessRunner
             }
             var standardError = await errorTask;
             if (cancelled || cancellationToken.IsCancellationRequested) return new BinaryProcessRunResult(false, Array.Empty<byte>(), standardError, true, process.ExitCode);
+            if (!outputTask.Result) return new BinaryProcessRunResult(false, Array.Empty<byte>(), "Внешний инструмент вернул слишком большое изображение.", false, process.ExitCode);
             return new BinaryProcessRunResult(process.ExitCode == 0, output.ToArray(), standardError, false, process.ExitCode);
         }
         catch (OperationCanceledException) { TryKill(process); return new BinaryProcessRunResult(false, Array.Empty<byte>(), string.Empty, true); }
@@ -119,6 +124,22 @@ internal static class ExternalProcessRunner
         {
             process?.Dispose();
         }
+    }
+
+    private static async Task<bool> CopyLimitedAsync(Process process, MemoryStream destination, int maximumBytes, CancellationToken cancellationToken)
+    {
+        var buffer = new byte[81920];
+        int read;
+        while ((read = await process.StandardOutput.BaseStream.ReadAsync(buffer, cancellationToken)) > 0)
+        {
+            if (destination.Length + read > maximumBytes)
+            {
+                TryKill(process);
+                return false;
+            }
+            destination.Write(buffer, 0, read);
+        }
+        return true;
     }
 
     private static async Task ReadOutputAsync(StreamReader reader, StringBuilder destination, IProgress<double>? progress, double expectedDurationMs)
