@@ -85,6 +85,7 @@ internal static class FrameCaptureService
             $"-i {Quote(input)} -map 0:v:0 -an -sn -dn -frames:v 1 -threads 1 " +
             $"-vf \"{filter}\" " +
             $"-c:v png -compression_level {(qualityMode == SeekPreviewQualityMode.Fast ? 0 : 1)} " +
+            (qualityMode == SeekPreviewQualityMode.Fast ? "-fps_mode passthrough " : string.Empty) +
             "-f image2pipe pipe:1";
     }
 
@@ -108,7 +109,7 @@ internal static class FrameCaptureService
         return result.Cancelled
             ? new FrameExtractionResult(null, null, true)
             : result.Success && HasPngSignature(result.StandardOutput)
-                ? new FrameExtractionResult(result.StandardOutput, null, false)
+                ? new FrameExtractionResult(result.StandardOutput, null, false, hdr)
                 : new FrameExtractionResult(null,
                     string.IsNullOrWhiteSpace(result.StandardError)
                         ? "Не удалось извлечь кадр."
@@ -127,8 +128,8 @@ internal static class FrameCaptureService
     {
         var pixelFormat = format == FrameImageFormat.Png ? "rgba" : "yuv420p";
         var toneMap = toneMapHdr ? "zscale=t=linear:npl=100,format=gbrpf32le,zscale=p=bt709," +
-            "tonemap=tonemap=hable:desat=0,zscale=t=bt709:m=bt709:r=tv,format=" + pixelFormat
-            : $"format={pixelFormat}";
+            "tonemap=tonemap=hable:desat=0,zscale=t=bt709:m=bt709:r=tv,scale='round(ih*dar)':ih,setsar=1,format=" + pixelFormat
+            : $"scale='round(ih*dar)':ih,setsar=1,format={pixelFormat}";
         var encoder = format switch
         {
             FrameImageFormat.Png => "-c:v png -compression_level 6",
