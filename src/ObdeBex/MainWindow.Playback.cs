@@ -542,13 +542,6 @@ public partial class MainWindow
         return $"{(int)t.TotalHours:00}:{t.Minutes:00}:{t.Seconds:00}";
     }
 
-    private static string FormatPreciseTime(double ms)
-    {
-        if (ms < 0 || double.IsNaN(ms)) ms = 0;
-        var t = TimeSpan.FromMilliseconds(ms);
-        return $"{(int)t.TotalHours:00}:{t.Minutes:00}:{t.Seconds:00}.{t.Milliseconds:000}";
-    }
-
     private void PositionProgressThumb(double ratio)
     {
         ratio = Math.Clamp(ratio, 0, 1);
