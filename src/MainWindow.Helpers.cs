@@ -694,7 +694,7 @@ public partial class MainWindow : Window
         if (!FileOperationSafety.HasEnoughSpace(
                 output,
                 estimatedOutputBytes,
-                reserveBytes: 0,
+                additionalBytes: 0,
                 out var spaceError))
         {
             ShowClipError("Недостаточно места", spaceError);

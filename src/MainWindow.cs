@@ -305,6 +305,8 @@ public partial class MainWindow : Window
                     ffmpegPath,
                     ResolveFfprobePath(ffmpegPath),
                     _playbackProxyCacheDirectory,
+                    PlaybackProxyService.ComparisonMaximumEdge,
+                    includeAudio: false,
                     cancellationToken: proxyCancellation.Token,
                     progress: proxyProgress);
             }

@@ -108,7 +108,7 @@ public partial class MainWindow
             using (var extractionCancellation =
                 CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
             {
-                if (qualityMode == SeekPreviewQualityMode.PresentationNow)
+                if (qualityMode == SeekPreviewQualityMode.Fast)
                     extractionCancellation.CancelAfter(300);
                 capture = await Task.Run(() => FrameCaptureService.ExtractSeekPreviewAsync(
                     ffmpeg, file, TimeSpan.FromMilliseconds(targetMs), qualityMode,
@@ -156,10 +156,10 @@ public partial class MainWindow
             // replaced; all others fade out after a short hold.
             if (!shouldAutoHide &&
                 qualityMode == SeekPreviewQualityMode.Source) return;
-            var hold = qualityMode == SeekPreviewQualityMode.PresentationNow
+            var hold = qualityMode == SeekPreviewQualityMode.Fast
                 ? (shouldAutoHide ? 280 : 520)
                 : 700;
-            var fadeMs = qualityMode == SeekPreviewQualityMode.PresentationNow
+            var fadeMs = qualityMode == SeekPreviewQualityMode.Fast
                 ? 110
                 : 140;
             await Task.Delay(hold, cancellationToken);
