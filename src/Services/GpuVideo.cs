@@ -118,7 +118,7 @@ internal sealed class VideoLevelsEffect : ShaderEffect
     {
         var shader = new PixelShader
         {
-            UriSource = new Uri("/AldavelMedia;component/Assets/Shaders/VideoLevels.ps", UriKind.Relative)
+            UriSource = new Uri("/ObdeBex;component/Assets/Shaders/VideoLevels.ps", UriKind.Relative)
         };
         shader.Freeze();
         return shader;
