@@ -547,3 +547,63 @@ internal sealed class AldavelDiagnosticSessionStatus
     public long? Size { get; init; }
     public DateTimeOffset? UploadedAt { get; init; }
 }
+
+internal sealed class AldavelAppAuthorizationRequest
+{
+    public string DeviceCode { get; init; } = "";
+    public string UserCode { get; init; } = "";
+    public Uri? VerificationUri { get; init; }
+    public Uri? VerificationUriComplete { get; init; }
+    public int ExpiresIn { get; init; }
+    public int Interval { get; init; }
+}
+
+internal sealed class AldavelLicenseCertificate
+{
+    public string Format { get; init; } = "";
+    public string Algorithm { get; init; } = "";
+    public string KeyId { get; init; } = "";
+    public string Payload { get; init; } = "";
+    public string Signature { get; init; } = "";
+}
+
+internal sealed class AldavelLicenseState
+{
+    public string LicenseNumber { get; init; } = "";
+    public string Status { get; init; } = "";
+    public int MaxDevices { get; init; }
+    public string Entitlement { get; init; } = "";
+}
+
+internal sealed class AldavelDeviceState
+{
+    public string Id { get; init; } = "";
+    public string Name { get; init; } = "";
+    public string Status { get; init; } = "";
+    public DateTimeOffset? ActivatedAt { get; init; }
+}
+
+internal sealed class AldavelRelease
+{
+    public string Id { get; init; } = "";
+    public string Version { get; init; } = "";
+    public int Generation { get; init; }
+    public string Channel { get; init; } = "";
+    public string Platform { get; init; } = "";
+    public string Architecture { get; init; } = "";
+    public long FileSize { get; init; }
+    public string Sha256 { get; init; } = "";
+    public string ArtifactPath { get; init; } = "";
+    public string MinimumWindows { get; init; } = "";
+    public DateTimeOffset PublishedAt { get; init; }
+    public bool Critical { get; init; }
+    public GlassVideoPlayer.Platform.Updates.AldavelReleaseManifestCodeSigning CodeSigning { get; init; } = new();
+    public AldavelLicenseCertificate Manifest { get; init; } = new();
+}
+
+internal sealed class AldavelDiagnosticSession
+{
+    public string SessionId { get; init; } = "";
+    public int ExpiresIn { get; init; }
+    public Uri? ReviewUri { get; init; }
+}

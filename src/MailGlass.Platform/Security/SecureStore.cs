@@ -7,6 +7,6 @@ namespace GlassVideoPlayer.Platform.Security;
 
 internal interface IAldavelSecureStore
 {
-    Task<AldavelStoredState> LoadAsync(CancellationToken cancellationToken);
+    Task<AldavelStoredState?> LoadAsync(CancellationToken cancellationToken);
     Task SaveAsync(AldavelStoredState state, CancellationToken cancellationToken);
 }

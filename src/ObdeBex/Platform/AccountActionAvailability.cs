@@ -11,7 +11,6 @@ internal sealed record AccountActionAvailability(
     public static AccountActionAvailability Resolve(AldavelAccountSnapshot snapshot)
     {
         var inProgress = snapshot.Status is
-            AldavelAccountStatus.Starting or
             AldavelAccountStatus.Authorizing or
             AldavelAccountStatus.Refreshing or
             AldavelAccountStatus.Deactivating;
@@ -24,8 +23,8 @@ internal sealed record AccountActionAvailability(
             Cancel: snapshot.Status == AldavelAccountStatus.Authorizing,
             Retry: !inProgress && hasIdentity &&
                 (snapshot.Status is
-                    AldavelAccountStatus.SubscriptionRequired or
-                    AldavelAccountStatus.DeviceLimitReached or
+                    AldavelAccountStatus.SignedInNoLicense or
+                    AldavelAccountStatus.DeviceLimit or
                     AldavelAccountStatus.Revoked or
                     AldavelAccountStatus.Error),
             Manage: !inProgress && (hasIdentity || hasLicense),

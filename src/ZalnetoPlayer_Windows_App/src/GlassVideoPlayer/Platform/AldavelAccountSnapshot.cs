@@ -15,7 +15,7 @@ internal sealed record AldavelAccountSnapshot(
     Uri ApiBaseUri)
 {
     public bool HasValidOfflineLicense =>
-        Status is AldavelAccountStatus.Offline or AldavelAccountStatus.Unavailable &&
+        Status is AldavelAccountStatus.ActiveOffline &&
         !string.IsNullOrWhiteSpace(LicenseNumber);
 
     public static AldavelAccountSnapshot SignedOut(Uri apiBaseUri)

@@ -18,8 +18,7 @@ internal static class ProAccessPolicy
 
         return !string.IsNullOrWhiteSpace(snapshot.LicenseNumber) &&
             snapshot.Status is
-                AldavelAccountStatus.Authorized or
-                AldavelAccountStatus.Active or
+                AldavelAccountStatus.ActiveOnline or
                 AldavelAccountStatus.Refreshing;
     }
 
