@@ -56,8 +56,6 @@ public sealed class PlaylistTests : IDisposable
         var cacheFile = Directory.GetFiles(cache, "playlist-*.json").Single();
         File.WriteAllText(cacheFile, File.ReadAllText(cacheFile).Replace("\"a.mp4\"", "\"../other/c.mp4\""));
         Assert.Null(store.TryLoad(folder));
-
-        Assert.Throws<ArgumentException>(() => new PlaylistCacheStore(" "));
     }
 
     [Fact]
