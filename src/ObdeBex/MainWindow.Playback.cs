@@ -108,7 +108,7 @@ public partial class MainWindow
             using (var extractionCancellation =
                 CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
             {
-                if (qualityMode == SeekPreviewQualityMode.PresentationNow)
+                if (qualityMode == SeekPreviewQualityMode.Fast)
                     extractionCancellation.CancelAfter(300);
                 capture = await Task.Run(() => FrameCaptureService.ExtractSeekPreviewAsync(
                     ffmpeg, file, TimeSpan.FromMilliseconds(targetMs), qualityMode,
@@ -156,10 +156,10 @@ public partial class MainWindow
             // replaced; all others fade out after a short hold.
             if (!shouldAutoHide &&
                 qualityMode == SeekPreviewQualityMode.Source) return;
-            var hold = qualityMode == SeekPreviewQualityMode.PresentationNow
+            var hold = qualityMode == SeekPreviewQualityMode.Fast
                 ? (shouldAutoHide ? 280 : 520)
                 : 700;
-            var fadeMs = qualityMode == SeekPreviewQualityMode.PresentationNow
+            var fadeMs = qualityMode == SeekPreviewQualityMode.Fast
                 ? 110
                 : 140;
             await Task.Delay(hold, cancellationToken);
@@ -540,13 +540,6 @@ public partial class MainWindow
         if (ms < 0 || double.IsNaN(ms)) ms = 0;
         var t = TimeSpan.FromMilliseconds(ms);
         return $"{(int)t.TotalHours:00}:{t.Minutes:00}:{t.Seconds:00}";
-    }
-
-    private static string FormatPreciseTime(double ms)
-    {
-        if (ms < 0 || double.IsNaN(ms)) ms = 0;
-        var t = TimeSpan.FromMilliseconds(ms);
-        return $"{(int)t.TotalHours:00}:{t.Minutes:00}:{t.Seconds:00}.{t.Milliseconds:000}";
     }
 
     private void PositionProgressThumb(double ratio)
