@@ -193,9 +193,7 @@ public partial class MainWindow
         _startupPlaybackAnchorMs = startMs;
         if (_resumeSeekPending)
         {
-            _player.ScrubbingEnabled = true;
             _player.PositionMs = startMs;
-            _player.ScrubbingEnabled = false;
             if (!_pendingStartIsExplicit && startMs > 0 && !_hardInterfaceHidden)
                 ShowIndicator(Localized("Resumed from " + FormatTime(startMs), "Продолжение с " + FormatTime(startMs)), 2200);
         }
@@ -534,11 +532,11 @@ public partial class MainWindow
     {
         if (_player == null || VolumeSlider == null) return;
         int volume = (int)Math.Round(Math.Clamp(VolumeSlider.Value, 0, 100));
-        _audioTracks.SetVolume(volume);
         if (_externalAudioActive)
         {
             _player.Volume = 0;
             _player.IsMuted = true;
+            _audioTracks.SetVolume(volume);
             return;
         }
 
