@@ -124,7 +124,7 @@ public partial class MainWindow
 
     private Dictionary<string, HotkeyGesture?> CreateBindingPreset(bool minimal)
     {
-        return KeyBindingPresetService.Create(_bindingDefinitions, minimal ? KeyBindingPresetKind.MiniPlayer : KeyBindingPresetKind.ObdeBexDefault);
+        return KeyBindingPresetService.Create(_bindingDefinitions, minimal ? KeyBindingPresetKind.Minimal : KeyBindingPresetKind.ObdeBexDefault);
     }
 
     private void LoadBindingsFromSettings()

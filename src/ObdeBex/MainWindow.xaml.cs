@@ -293,8 +293,7 @@ public partial class MainWindow
 
         if (actionId.StartsWith("playback.audio.", StringComparison.OrdinalIgnoreCase))
         {
-            var source = _player as IAudioTrackSource;
-            return source is not null && source.AudioTracks.Count > 0
+            return GetAvailableAudioTracks().Count > 0
                 ? CommandAvailability.Available
                 : CommandAvailability.Unavailable("Недоступно · дорожки ещё загружаются");
         }
