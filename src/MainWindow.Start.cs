@@ -100,9 +100,12 @@ public partial class MainWindow
 
     private void Window_Closing(object? sender, CancelEventArgs e)
     {
-        if (_activeOperationCancellation != null && !_closingApprovedDuringOperation)
+        if (_activeOperationCancellation != null)
         {
+            // Once approved, CloseAfterActiveOperationAsync closes the window when the operation has ended.
             e.Cancel = true;
+            if (_closingApprovedDuringOperation)
+                return;
             var answer = MessageBox.Show(
                 Localized(
                     "\"" + _activeOperationTitle + "\" is still running. Cancel it and close ObdeBex?",
