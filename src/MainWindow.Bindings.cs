@@ -504,7 +504,7 @@ public partial class MainWindow
         if (KeyBindingsListPanel is null)
             return;
 
-        KeyBindingPresetText.Text = Localized("Preset: ", "Пресет: ") + UiLocalization.Translate(_settings.BindingPreset, _settings.Language);
+        KeyBindingPresetText.Text = Localized("Preset: ", "Пресет: ") + LocalizedPresetName(_settings.BindingPreset);
         MyBindingPresetButton.IsEnabled = _settings.UserBindingPreset is not null;
         BindingCaptureHint.Visibility = _bindingCaptureActionId is null ? Visibility.Collapsed : Visibility.Visible;
         BindingConflictPanel.Visibility = _pendingBindingConflict is null ? Visibility.Collapsed : Visibility.Visible;
@@ -795,7 +795,22 @@ public partial class MainWindow
         ApplyBindingMap(
             KeyBindingPresetService.Create(_bindingDefinitions, kind),
             presetName,
-            Localized("Preset: ", "Пресет: ") + UiLocalization.Translate(presetName, _settings.Language));
+            Localized("Preset: ", "Пресет: ") + LocalizedPresetName(presetName));
+    }
+
+    private string LocalizedPresetName(string presetName)
+    {
+        if (presetName.StartsWith("Imported", StringComparison.Ordinal))
+            return Localized("Imported", "Импортирован") + presetName["Imported".Length..];
+        return presetName switch
+        {
+            "ObdeBex Default" => Localized("ObdeBex Default", "ObdeBex по умолчанию"),
+            "Minimal" => Localized("Minimal", "Минимальный"),
+            "VLC-like" => Localized("VLC-like", "Как в VLC"),
+            "Editing" => Localized("Editing", "Монтаж"),
+            "Custom" => Localized("Custom", "Свой"),
+            _ => UiLocalization.Translate(presetName, _settings.Language)
+        };
     }
 
     private void ApplyDefaultBindingsButton_Click(object sender, RoutedEventArgs e) => ApplyBindingPreset(KeyBindingPresetKind.ObdeBexDefault, "ObdeBex Default");
