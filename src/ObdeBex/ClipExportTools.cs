@@ -29,7 +29,7 @@ internal static class ClipExportTools
 
         string prefix = container == "mp4"
             ? $"-hide_banner -loglevel error -nostdin -y -ss {ToFfmpegTime(start)} -i {Quote(input)} -t {ToFfmpegTime(duration)}"
-            : $"-hide_banner -loglevel error -nostdin -y -i {Quote(input)} -ss {ToFfmpegTime(start)} -t {ToFfmpegTime(duration)}";
+            : $"-hide_banner -loglevel error -nostdin -y -ss {ToFfmpegTime(start)} -i {Quote(input)} -t {ToFfmpegTime(duration)}";
 
         string mp4Options = container == "mp4" ? " -movflags +faststart" : string.Empty;
         return $"{prefix} -map 0:v:0 -map 0:a? -map_metadata 0 " +
