@@ -614,6 +614,8 @@ public partial class MainWindow
         if (ViewTransformStatusText != null)
             ViewTransformStatusText.Text = UiLocalization.Translate(VideoViewTransformService.Describe(new VideoViewTransformSnapshot(
                 _zoom, _panX, _panY, _rotation, _mirrorHorizontal, _mirrorVertical)), _settings.Language);
+        if (_comparisonActive)
+            UpdateComparisonWipeGeometry();
     }
 
     private static void SetViewTransform(ScaleTransform? scale, RotateTransform? rotate, TranslateTransform? translate,
