@@ -73,16 +73,6 @@ public partial class MainWindow
         return GetCurrentMarkers(false).FirstOrDefault(marker => string.Equals(marker.Id, id, StringComparison.OrdinalIgnoreCase));
     }
 
-    private bool CanAddMarker(List<VideoMarker> markers)
-    {
-        if (markers.Count < VideoMarkerService.MaximumMarkersPerVideo)
-            return true;
-        ShowIndicator(Localized(
-            $"This video already has {VideoMarkerService.MaximumMarkersPerVideo} markers",
-            $"У этого видео уже {VideoMarkerService.MaximumMarkersPerVideo} маркеров"), 2200);
-        return false;
-    }
-
     private void AddQuickMarker()
     {
         if (_currentFile is null || _durationMs <= 0)
@@ -92,8 +82,6 @@ public partial class MainWindow
         }
 
         var markers = GetCurrentMarkers(true);
-        if (!CanAddMarker(markers))
-            return;
         var marker = VideoMarkerService.Create(Math.Min(CurrentMs, _durationMs));
         markers.Add(marker);
         SaveCurrentMarkers(markers);
@@ -168,8 +156,6 @@ public partial class MainWindow
         }
         else
         {
-            if (!CanAddMarker(markers))
-                return;
             var marker = VideoMarkerService.Create(_markerEditorTimeMs, note);
             markers.Add(marker);
             indicator = Localized("Marker · ", "Маркер · ") + VideoMarkerService.FormatTimestamp(marker.TimeMs);
