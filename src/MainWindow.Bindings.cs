@@ -438,8 +438,6 @@ public partial class MainWindow
         HotkeyGesture? defaultGesture, HotkeyGesture? minimalGesture, Action execute,
         bool isCritical = false, bool isLocked = false, bool canBeFirstKey = false)
     {
-        // canBeFirstKey marks the recovery keys (Settings, the hidden-interface
-        // toggle): the first keys a user tries with no interface, never unbound.
         _bindingDefinitions.Add(new KeyBindingDefinition(
             id,
             category,
@@ -447,7 +445,7 @@ public partial class MainWindow
             defaultGesture,
             minimalGesture,
             execute,
-            isCritical || canBeFirstKey,
+            isCritical,
             isLocked,
             englishName,
             searchKeywords));
@@ -580,16 +578,13 @@ public partial class MainWindow
         {
             Content = "×",
             Tag = definition.Id,
-            ToolTip = definition.IsCritical
-                ? Localized("This shortcut restores the interface and cannot be left unassigned", "Это сочетание возвращает интерфейс, его нельзя оставить без бинда")
-                : Localized("Unassign", "Снять бинд"),
+            ToolTip = Localized("Unassign", "Снять бинд"),
             Style = (Style)FindResource("GlassButton"),
             Width = 32,
             Padding = new Thickness(0),
             Margin = new Thickness(5, 0, 0, 0),
-            IsEnabled = bound && !definition.IsLocked && !definition.IsCritical
+            IsEnabled = bound && !definition.IsLocked
         };
-        ToolTipService.SetShowOnDisabled(unbindButton, true);
         unbindButton.Click += UnbindBindingButton_Click;
         Grid.SetColumn(unbindButton, 3);
         row.Children.Add(unbindButton);
@@ -675,17 +670,9 @@ public partial class MainWindow
         BindingConflictText.Text = Localized(
             $"{gesture} is already assigned to “{ownerName}”. Use it for “{name}”?",
             $"{gesture} уже назначено действию «{ownerName}». Назначить его действию «{name}»?");
-        bool ownerCanLose = !owner.IsLocked && !owner.IsCritical;
-        bool ownerCanSwap = !owner.IsLocked && (conflict.PreviousGesture is not null || !owner.IsCritical);
-        ReplaceBindingConflictButton.IsEnabled = ownerCanLose;
-        SwapBindingConflictButton.IsEnabled = ownerCanSwap;
-        BindingConflictSafetyText.Text = ownerCanSwap
-            ? Localized(
-                $"Replace leaves “{ownerName}” unassigned; Swap gives it {previous}. Nothing changes until you choose.",
-                $"Заменить — «{ownerName}» останется без бинда; Поменять — получит {previous}. Пока ты не выберешь, ничего не меняется.")
-            : Localized(
-                $"“{ownerName}” cannot lose its shortcut. Choose another combination.",
-                $"«{ownerName}» нельзя оставить без этого сочетания. Выбери другое.");
+        BindingConflictSafetyText.Text = Localized(
+            $"Replace leaves “{ownerName}” unassigned; Swap gives it {previous}. Nothing changes until you choose.",
+            $"Заменить — «{ownerName}» останется без бинда; Поменять — получит {previous}. Пока ты не выберешь, ничего не меняется.");
         BindingConflictPanel.Visibility = Visibility.Visible;
     }
 
