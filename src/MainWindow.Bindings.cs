@@ -362,7 +362,6 @@ public partial class MainWindow
             return;
         }
 
-        ABStatusPanel.Visibility = hasA || hasB ? Visibility.Visible : Visibility.Collapsed;
         ABStatusText.Text = GetABSummary();
         JumpToAButton.IsEnabled = hasA;
         ClearAButton.IsEnabled = hasA;
