@@ -73,16 +73,6 @@ public partial class MainWindow
         return GetCurrentMarkers(false).FirstOrDefault(marker => string.Equals(marker.Id, id, StringComparison.OrdinalIgnoreCase));
     }
 
-    private bool CanAddMarker(List<VideoMarker> markers)
-    {
-        if (markers.Count < VideoMarkerService.MaximumMarkersPerVideo)
-            return true;
-        ShowIndicator(Localized(
-            $"This video already has {VideoMarkerService.MaximumMarkersPerVideo} markers",
-            $"У этого видео уже {VideoMarkerService.MaximumMarkersPerVideo} маркеров"), 2200);
-        return false;
-    }
-
     private void AddQuickMarker()
     {
         if (_currentFile is null || _durationMs <= 0)
@@ -92,8 +82,6 @@ public partial class MainWindow
         }
 
         var markers = GetCurrentMarkers(true);
-        if (!CanAddMarker(markers))
-            return;
         var marker = VideoMarkerService.Create(Math.Min(CurrentMs, _durationMs));
         markers.Add(marker);
         SaveCurrentMarkers(markers);
@@ -168,8 +156,6 @@ public partial class MainWindow
         }
         else
         {
-            if (!CanAddMarker(markers))
-                return;
             var marker = VideoMarkerService.Create(_markerEditorTimeMs, note);
             markers.Add(marker);
             indicator = Localized("Marker · ", "Маркер · ") + VideoMarkerService.FormatTimestamp(marker.TimeMs);
@@ -376,7 +362,6 @@ public partial class MainWindow
             return;
         }
 
-        ABStatusPanel.Visibility = hasA || hasB ? Visibility.Visible : Visibility.Collapsed;
         ABStatusText.Text = GetABSummary();
         JumpToAButton.IsEnabled = hasA;
         ClearAButton.IsEnabled = hasA;
@@ -452,8 +437,6 @@ public partial class MainWindow
         HotkeyGesture? defaultGesture, HotkeyGesture? minimalGesture, Action execute,
         bool isCritical = false, bool isLocked = false, bool canBeFirstKey = false)
     {
-        // canBeFirstKey marks the recovery keys (Settings, the hidden-interface
-        // toggle): the first keys a user tries with no interface, never unbound.
         _bindingDefinitions.Add(new KeyBindingDefinition(
             id,
             category,
@@ -461,7 +444,7 @@ public partial class MainWindow
             defaultGesture,
             minimalGesture,
             execute,
-            isCritical || canBeFirstKey,
+            isCritical,
             isLocked,
             englishName,
             searchKeywords));
@@ -594,16 +577,13 @@ public partial class MainWindow
         {
             Content = "×",
             Tag = definition.Id,
-            ToolTip = definition.IsCritical
-                ? Localized("This shortcut restores the interface and cannot be left unassigned", "Это сочетание возвращает интерфейс, его нельзя оставить без бинда")
-                : Localized("Unassign", "Снять бинд"),
+            ToolTip = Localized("Unassign", "Снять бинд"),
             Style = (Style)FindResource("GlassButton"),
             Width = 32,
             Padding = new Thickness(0),
             Margin = new Thickness(5, 0, 0, 0),
-            IsEnabled = bound && !definition.IsLocked && !definition.IsCritical
+            IsEnabled = bound && !definition.IsLocked
         };
-        ToolTipService.SetShowOnDisabled(unbindButton, true);
         unbindButton.Click += UnbindBindingButton_Click;
         Grid.SetColumn(unbindButton, 3);
         row.Children.Add(unbindButton);
@@ -689,17 +669,9 @@ public partial class MainWindow
         BindingConflictText.Text = Localized(
             $"{gesture} is already assigned to “{ownerName}”. Use it for “{name}”?",
             $"{gesture} уже назначено действию «{ownerName}». Назначить его действию «{name}»?");
-        bool ownerCanLose = !owner.IsLocked && !owner.IsCritical;
-        bool ownerCanSwap = !owner.IsLocked && (conflict.PreviousGesture is not null || !owner.IsCritical);
-        ReplaceBindingConflictButton.IsEnabled = ownerCanLose;
-        SwapBindingConflictButton.IsEnabled = ownerCanSwap;
-        BindingConflictSafetyText.Text = ownerCanSwap
-            ? Localized(
-                $"Replace leaves “{ownerName}” unassigned; Swap gives it {previous}. Nothing changes until you choose.",
-                $"Заменить — «{ownerName}» останется без бинда; Поменять — получит {previous}. Пока ты не выберешь, ничего не меняется.")
-            : Localized(
-                $"“{ownerName}” cannot lose its shortcut. Choose another combination.",
-                $"«{ownerName}» нельзя оставить без этого сочетания. Выбери другое.");
+        BindingConflictSafetyText.Text = Localized(
+            $"Replace leaves “{ownerName}” unassigned; Swap gives it {previous}. Nothing changes until you choose.",
+            $"Заменить — «{ownerName}» останется без бинда; Поменять — получит {previous}. Пока ты не выберешь, ничего не меняется.");
         BindingConflictPanel.Visibility = Visibility.Visible;
     }
 
