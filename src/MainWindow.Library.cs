@@ -8,10 +8,6 @@ namespace GlassVideoPlayer;
 
 public partial class MainWindow
 {
-    // Without a sort change or a navigation the folder scan waits this long,
-    // so it does not compete with the opening video for the disk.
-    private const int PlaylistScanDelayMs = 1500;
-
     private PlayerSettings _settings = new();
     private readonly string _settingsDirectory = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),

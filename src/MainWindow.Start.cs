@@ -218,6 +218,8 @@ public partial class MainWindow
             BeginSubtitleAutoload(file, openSerial);
             BeginPrimaryColorRangeProbe(file, openSerial);
             RestorePendingComparisonAfterSwap();
+            // QueuePlaylistLoad's folder scan waits for a request: a plain open makes it once its video is up.
+            _playlistScanRequest?.TrySetResult(true);
         }
 
         if (PerformanceOverlay.Visibility == Visibility.Visible)

@@ -527,7 +527,7 @@ public partial class MainWindow
             {
                 // The directory is scanned off the UI thread once a scan is
                 // requested for it.
-                await Task.WhenAny(acceleratedScanRequest, Task.Delay(PlaylistScanDelayMs, cancellationToken));
+                await acceleratedScanRequest.WaitAsync(cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
                 long directoryStampBefore = PlaylistCacheStore.GetDirectoryStampUtcTicks(directory);
                 List<PlaylistEntry> scannedEntries = await Task.Run(
