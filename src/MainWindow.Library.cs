@@ -95,10 +95,7 @@ public partial class MainWindow
 
     private void SetActionFolder(int index, string? folder)
     {
-        var folders = _settings.QuickFileActions.ActionFolders;
-        while (folders.Count < FileActionFolderSlots)
-            folders.Add(null);
-        folders[index] = folder;
+        _settings.QuickFileActions.ActionFolders[index] = folder;
         SavePlayerSettings();
         UpdateActionFolderUi();
     }

@@ -78,14 +78,7 @@ public partial class MainWindow
         UpdateCurrentFileDragState();
         InitializeAldavelPlatform();
         _ = InitializeAldavelPlatformAsync();
-        try
-        {
-            WindowsAppRegistration.RepairCurrentExecutableRegistration();
-        }
-        catch (Exception exception)
-        {
-            PlaybackDiagnostics.Error("app", "registration.repair-failed", exception);
-        }
+        WindowsAppRegistration.RepairCurrentExecutableRegistration();
 
         _lastPlaybackCheckpointUtc = DateTime.UtcNow;
         _uiTimer.Start();
