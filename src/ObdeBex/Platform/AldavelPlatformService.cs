@@ -343,10 +343,6 @@ internal sealed class AldavelPlatformService : IDisposable
         {
             throw new AldavelUpdateException(exception.ErrorCode, exception);
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-        {
-            throw new AldavelUpdateException("update_failed", exception);
-        }
 
         var verification = await _releaseVerifier.VerifyArtifactAsync(path, claims, _authenticode, cancellationToken);
         if (!verification.IsAllowed)
@@ -357,27 +353,14 @@ internal sealed class AldavelPlatformService : IDisposable
         return new AldavelVerifiedUpdate(path, claims);
     }
 
-    public async Task LaunchVerifiedUpdateAsync(AldavelVerifiedUpdate update, CancellationToken cancellationToken)
+    public Task LaunchVerifiedUpdateAsync(AldavelVerifiedUpdate update, CancellationToken cancellationToken)
     {
-        if (_releaseVerifier is null) throw new AldavelUpdateException("release_keys_not_configured");
-        var verification = await _releaseVerifier.VerifyArtifactAsync(
-            update.FilePath,
-            update.Claims,
-            _authenticode,
-            cancellationToken);
-        if (!verification.IsAllowed) throw new AldavelUpdateException(verification.ErrorCode ?? "update_failed");
-        try
+        Process.Start(new ProcessStartInfo("msiexec.exe")
         {
-            Process.Start(new ProcessStartInfo("msiexec.exe")
-            {
-                ArgumentList = { "/i", update.FilePath },
-                UseShellExecute = false,
-            });
-        }
-        catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or InvalidOperationException or PlatformNotSupportedException)
-        {
-            throw new AldavelUpdateException("update_launch_failed", exception);
-        }
+            ArgumentList = { "/i", update.FilePath },
+            UseShellExecute = false,
+        });
+        return Task.CompletedTask;
     }
 
     public async Task<AldavelDiagnosticSessionStatus> SendDiagnosticsAsync(
