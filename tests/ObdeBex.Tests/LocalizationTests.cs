@@ -75,19 +75,14 @@ public class LocalizationTests
     }
 
     [Theory]
-    [InlineData(1, "1 маркер")]
-    [InlineData(3, "3 маркера")]
-    [InlineData(5, "5 маркеров")]
-    [InlineData(11, "11 маркеров")]
-    public void RussianMarkerCountsAgree(int count, string expected)
+    [InlineData(1, "ru", "1 маркер")]
+    [InlineData(3, "ru", "3 маркера")]
+    [InlineData(5, "ru", "5 маркеров")]
+    [InlineData(11, "ru", "11 маркеров")]
+    [InlineData(1, "en", "1 marker")]
+    [InlineData(3, "en", "3 markers")]
+    public void MarkerCountsAgree(int count, string language, string expected)
     {
-        Assert.Equal(expected, UiLocalization.FormatMarkerCount(count, "ru"));
-    }
-
-    [Fact]
-    public void EnglishMarkerCountsAgree()
-    {
-        Assert.Equal("1 marker", UiLocalization.FormatMarkerCount(1, "en"));
-        Assert.Equal("3 markers", UiLocalization.FormatMarkerCount(3, "en"));
+        Assert.Equal(expected, UiLocalization.FormatMarkerCount(count, language));
     }
 }

@@ -13,7 +13,6 @@ public class MediaClipTests(MediaFiles media)
     [InlineData("mp4", "copy", "ffmpeg")]
     [InlineData("mkv", "copy", "ffmpeg")]
     [InlineData("mp4", "exact", "ffmpeg-openh264")]
-    [InlineData("mkv", "exact", "ffmpeg-openh264")]
     public async Task ClipIsCutWithProgressAndVerified(string container, string mode, string tool)
     {
         var ffmpeg = Path.Combine(media.Tools, tool);

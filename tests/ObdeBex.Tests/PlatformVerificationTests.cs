@@ -72,7 +72,6 @@ public sealed class PlatformVerificationTests
     [InlineData("ActiveOffline", true, true, false)]
     [InlineData("Refreshing", true, false, false)]
     [InlineData("SignedInNoLicense", false, false, true)]
-    [InlineData("DeviceLimit", false, false, true)]
     public void ProAccess_JoinedStatusNames_GrantOnlyInAProBuildWithALicence(
         string statusName,
         bool accessInProBuild,

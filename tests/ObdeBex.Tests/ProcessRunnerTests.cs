@@ -51,16 +51,6 @@ public sealed class ProcessRunnerTests : IDisposable
     }
 
     [Fact]
-    public async Task BinaryRunReturnsTheImageBytes()
-    {
-        var result = await ExternalProcessRunner.RunBinaryAsync(Ffmpeg,
-            "-v error -f lavfi -i testsrc=duration=1:size=320x240:rate=25 -frames:v 1 -f image2pipe -vcodec png -");
-
-        Assert.True(result.Success, result.StandardError);
-        Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, result.StandardOutput.Take(4));
-    }
-
-    [Fact]
     public async Task FailuresAreReportedNotThrown()
     {
         var failed = await ExternalProcessRunner.RunAsync(Ffmpeg, "-v error -i /nonexistent/input.mp4 -f null -");

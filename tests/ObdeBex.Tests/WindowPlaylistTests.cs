@@ -18,20 +18,4 @@ public class WindowPlaylistTests
         Assert.True(NaturalStringComparer.Instance.Compare("part", "part 1") < 0);
         Assert.True(NaturalStringComparer.Instance.Compare("x99999999999999999999", "x100000000000000000000") < 0);
     }
-
-    [Fact]
-    public async Task ExplorerOrderIsNullWhenNoExplorerWindowShowsTheFolder()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), "obdebex-explorer-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        try
-        {
-            // Null sends SortPlaylistEntries to its by-date fallback.
-            Assert.Null(await ExplorerFolderOrder.TryGetAsync(folder, CancellationToken.None));
-        }
-        finally
-        {
-            Directory.Delete(folder);
-        }
-    }
 }

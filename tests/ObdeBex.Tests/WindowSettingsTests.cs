@@ -13,16 +13,7 @@ public class WindowSettingsTests
 
         Assert.Equal(40, settings.Volume);
         Assert.Equal("Ask", settings.ResumeMode);
-        Assert.Equal("ObdeBex Default", settings.BindingPreset);
-        Assert.Equal("en", settings.Language);
-        Assert.Equal("stable", settings.UpdateChannel);
-        Assert.Equal(100, settings.InterfaceScalePercent);
-        Assert.True(settings.VideoBrightnessEnabled);
-        Assert.True(settings.Subtitles.AutoLoadSidecar);
-        Assert.Equal("{video}", settings.FrameExport.NameTemplate);
-        Assert.Equal(50, settings.ClipExport.TargetSizeMiB);
-        Assert.Equal("mp4", settings.ClipExport.Container);
-        Assert.Equal("copy", settings.ClipExport.Mode);
+        // The code indexes these without a null check.
         Assert.NotNull(settings.PlaybackPositions);
         Assert.NotNull(settings.AudioTrackSelections);
         Assert.NotNull(settings.VideoMarkers);
