@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using GlassVideoPlayer;
 using Xunit;
 
@@ -72,6 +74,28 @@ public class LocalizationTests
         Assert.StartsWith("Quick trim: about 2 MB", ClipExportPresentation.BuildSizeSummary("en", 2 * 1024 * 1024, false, false, null, 1000));
         Assert.StartsWith("Быстрая обрезка: примерно 2 МБ", ClipExportPresentation.BuildSizeSummary("ru", 2 * 1024 * 1024, false, false, null, 1000));
         Assert.Equal("Enter the size as a number of megabytes.", ClipExportPresentation.BuildSizeSummary("en", 0, true, true, null, 60000));
+    }
+
+    [Fact]
+    public void EveryTextOfTheWindowXamlComesOutRussian()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(directory.FullName, "src", "MainWindow.xaml"))) directory = directory.Parent!;
+        var texts = XDocument.Load(Path.Combine(directory.FullName, "src", "MainWindow.xaml")).Descendants()
+            .Where(element => !element.AncestorsAndSelf().Any(e => (string?)e.Attribute("Uid") == "NoLocalization"))
+            .SelectMany(element => element.Name.LocalName == "Setter"
+                ? element.Attributes("Value").Where(_ => (string?)element.Attribute("Property") is "Content" or "ToolTip")
+                : element.Attributes().Where(a => a.Name.LocalName is "Content" or "Header" or "ToolTip"
+                    || (a.Name.LocalName == "Text" && element.Name.LocalName == "TextBlock")))
+            .Select(attribute => attribute.Value)
+            .Where(text => !text.StartsWith('{'))
+            .Distinct();
+        // Symbols, numbers, points A/B, format names, ObdeBex and the code's own "Stats" stay as they are.
+        Assert.All(texts, text => Assert.True(
+            Regex.IsMatch(Regex.Replace(text, @"ObdeBex|Stats|WebP|JPEG|PNG|MP4|MKV|CC|\b[AB]\b", ""), "[A-Za-z]")
+                ? Regex.IsMatch(UiLocalization.Translate(text, "ru"), @"\p{IsCyrillic}{2}")
+                : UiLocalization.Translate(text, "ru") == text,
+            text));
     }
 
     [Theory]
