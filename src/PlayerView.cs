@@ -191,6 +191,7 @@ public partial class MainWindow
             ShowIndicator(failedFile != null && File.Exists(failedFile) ? "Кодек не поддерживается · Ctrl+→ — дальше" : "Файл недоступен · Ctrl+→ — дальше", 5000);
             RecreateVideoSurface();
             _mediaSurfaceTainted = false;
+            _playlistScanRequest?.TrySetResult(true);
         }
 
         async void OpenVideo(string file, double startMs = 0, bool autoplay = true, bool preservePendingComparison = false)
@@ -223,6 +224,7 @@ public partial class MainWindow
                     _currentFile = normalizedFile;
                     UpdateFileTitle();
                     QueuePlaylistLoad(normalizedFile);
+                    _playlistScanRequest?.TrySetResult(true);
                     UpdateControlVisibilityByMode(true);
                 }
                 ShowIndicator(Localized(
@@ -289,6 +291,7 @@ public partial class MainWindow
             _primaryPlaybackFile = normalizedFile;
             ResetPrimaryVideoColorRange();
             _playbackTelemetry.BeginMediaOpen(_telemetryClock.Elapsed);
+            ResetSubtitleSession();
             UpdateSubtitleUi();
             _openSerial++;
             _primaryGraphRebuildInProgress = false;
