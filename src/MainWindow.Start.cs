@@ -99,10 +99,11 @@ public partial class MainWindow
             e.Cancel = true;
             if (_closingApprovedDuringOperation)
                 return;
+            var operationTitle = UiLocalization.Translate(_activeOperationTitle, _settings.Language);
             var answer = MessageBox.Show(
                 Localized(
-                    "\"" + _activeOperationTitle + "\" is still running. Cancel it and close ObdeBex?",
-                    "«" + _activeOperationTitle + "» ещё выполняется. Отменить и закрыть ObdeBex?"),
+                    "\"" + operationTitle + "\" is still running. Cancel it and close ObdeBex?",
+                    "«" + operationTitle + "» ещё выполняется. Отменить и закрыть ObdeBex?"),
                 AppName, MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
             if (answer != MessageBoxResult.Yes)
                 return;

@@ -29,7 +29,8 @@ public class LocalizationTests
             "Export shortcut profile", "Import shortcut profile", "the Open button", "Open subtitles", "Cancelling…",
             "Stopping processing and cleaning up temporary data…", "The source video has not been changed.",
             "Synchronization disabled", "Video B is loading…", "Some technical properties could not be read",
-            "Check the export settings", "Language"
+            "Check the export settings", "Language", "Fast clipping", "Precise clipping", "Export to target size",
+            "Size limit exceeded"
         };
         string[] templates =
         {
@@ -42,7 +43,7 @@ public class LocalizationTests
             "Could not complete the export. Files already saved: {0}.", "Clip {0} · size target: up to {1}",
             "Clip {0} · final size depends on re-encoding", "Clip {0} · final size is not known yet",
             "Clip {0} · approximately {1} from source bitrate", "Clip saved · {0} · {1}",
-            "{0} GB", "{0} MB", "{0} KB", "{0} B", "{0} marker", "{0} markers", "Marker.Count.Few",
+            "{0} GB", "{0} MB", "{0} KB", "{0} B", "{0} marker", "{0} markers", "Marker.Count.Few", "Zoom {0}%",
             "Цель: до {0} · видео {1} Мбит/с · перекодирование H.264/AAC.",
             "Быстрая обрезка: примерно {0} по битрейту исходника. Границы зависят от ключевых кадров."
         };
