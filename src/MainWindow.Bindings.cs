@@ -9,7 +9,6 @@ namespace GlassVideoPlayer;
 
 public partial class MainWindow
 {
-    private const int MaximumMarkerFiles = 500;
     private readonly List<KeyBindingDefinition> _bindingDefinitions = new();
     private Dictionary<string, HotkeyGesture?> _activeBindings = new(StringComparer.OrdinalIgnoreCase);
     private IReadOnlyList<KeyBindingDefinition> _commandPaletteMatches = Array.Empty<KeyBindingDefinition>();
@@ -50,17 +49,6 @@ public partial class MainWindow
         else
         {
             _settings.VideoMarkers[key] = normalized;
-            if (_settings.VideoMarkers.Count > MaximumMarkerFiles)
-            {
-                var oldest = _settings.VideoMarkers
-                    .Where(pair => !string.Equals(pair.Key, key, StringComparison.OrdinalIgnoreCase))
-                    .OrderBy(pair => pair.Value.Count == 0 ? DateTime.MinValue : pair.Value.Max(marker => marker.CreatedUtc))
-                    .Take(_settings.VideoMarkers.Count - MaximumMarkerFiles)
-                    .Select(pair => pair.Key)
-                    .ToList();
-                foreach (var stale in oldest)
-                    _settings.VideoMarkers.Remove(stale);
-            }
         }
 
         SavePlayerSettings();

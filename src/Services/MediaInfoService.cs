@@ -36,8 +36,8 @@ internal static class MediaInfoService
         var result = await ExternalProcessRunner.RunAsync(
             ffprobe,
             "-v error -select_streams v:0 -show_entries " +
-            "format=format_name,duration,bit_rate:stream=codec_type,codec_name,width,height,avg_frame_rate,r_frame_rate," +
-            "color_range,color_space,color_transfer,color_primaries -of json " + Quote(basic.FullPath),
+            "format=duration:stream=codec_name,width,height,avg_frame_rate,r_frame_rate," +
+            "color_range,color_transfer,color_primaries -of json " + Quote(basic.FullPath),
             cancellationToken).ConfigureAwait(false);
         if (result.Cancelled)
         {
@@ -128,6 +128,4 @@ internal static class MediaInfoService
     private static int? Positive(int value) => value > 0 ? value : null;
 
     private static double? Positive(double value) => double.IsFinite(value) && value > 0 ? value : null;
-
-    private static string Quote(string value) => "\"" + value.Replace("\"", "\\\"") + "\"";
 }

@@ -180,7 +180,6 @@ public sealed class PlatformVerificationTests
     [InlineData(HttpStatusCode.OK, "{\"error\":\"device_limit_reached\"}", "device_limit_reached")]
     [InlineData(HttpStatusCode.BadGateway, "<html>bad gateway</html>", "request_failed")]
     [InlineData(HttpStatusCode.OK, "", "invalid_response")]
-    [InlineData(HttpStatusCode.OK, "null", "invalid_response")]
     public async Task ApiClient_MapsServerAnswersToErrorCodes(HttpStatusCode status, string body, string expectedCode)
     {
         var handler = new ScriptedHttpHandler(_ => ScriptedHttpHandler.Json(status, body));

@@ -408,7 +408,7 @@ internal sealed class AldavelApiClient : IAldavelApiClient, IAldavelReleaseApiCl
         try
         {
             using var document = JsonDocument.Parse(responseBody);
-            if (document.RootElement.ValueKind == JsonValueKind.Object && document.RootElement.TryGetProperty("error", out var error)
+            if (document.RootElement.TryGetProperty("error", out var error)
                 && error.ValueKind == JsonValueKind.String
                 && !string.IsNullOrWhiteSpace(error.GetString()))
             {
@@ -428,7 +428,7 @@ internal sealed class AldavelApiClient : IAldavelApiClient, IAldavelReleaseApiCl
         try
         {
             using var document = JsonDocument.Parse(responseBody);
-            if (document.RootElement.ValueKind == JsonValueKind.Object && document.RootElement.TryGetProperty("error", out var error)
+            if (document.RootElement.TryGetProperty("error", out var error)
                 && error.ValueKind == JsonValueKind.String
                 && !string.IsNullOrWhiteSpace(error.GetString()))
             {
