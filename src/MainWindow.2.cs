@@ -203,7 +203,7 @@ public partial class MainWindow : Window
                 FileName = editor,
                 Arguments = Quote(file),
                 UseShellExecute = true
-            });
+            })?.Dispose();
             ViewTransformPopover.Visibility = Visibility.Collapsed;
             ShowIndicator("Открываю исходник в DorroNia…", 2400);
         }
@@ -556,9 +556,10 @@ public partial class MainWindow : Window
 
             FinishFileOperation(operationId);
             operationFinished = true;
-            if (autoAdvance && nextFile != null && File.Exists(nextFile))
+            var openedNext = autoAdvance && nextFile != null && File.Exists(nextFile);
+            if (openedNext)
             {
-                OpenVideo(nextFile, 0, wasPlaying, false);
+                OpenVideo(nextFile!, 0, wasPlaying, false);
             }
             else
             {
@@ -566,7 +567,7 @@ public partial class MainWindow : Window
             }
 
             Dispatcher.BeginInvoke(() => ShowIndicator(
-                autoAdvance && nextFile != null ? operationTitle + " · открыто следующее" : operationTitle + " завершён",
+                openedNext ? operationTitle + " · открыто следующее" : operationTitle + " завершён",
                 2400), DispatcherPriority.Background);
         }
         catch (OperationCanceledException)
@@ -691,16 +692,17 @@ public partial class MainWindow : Window
 
             FinishFileOperation(operationId);
             operationFinished = true;
-            if (nextFile != null && File.Exists(nextFile))
+            var openedNext = nextFile != null && File.Exists(nextFile);
+            if (openedNext)
             {
-                OpenVideo(nextFile, 0, wasPlaying, false);
+                OpenVideo(nextFile!, 0, wasPlaying, false);
             }
             else
             {
                 ShowEmptyPlayerAfterFileAction();
             }
 
-            ShowIndicator(nextFile == null
+            ShowIndicator(!openedNext
                 ? "Видео перемещено в корзину"
                 : "Видео в корзине · открыто следующее", 2600);
         }

@@ -333,7 +333,7 @@ public partial class MainWindow
                 FileName = "explorer.exe",
                 Arguments = "/select," + Quote(path),
                 UseShellExecute = true
-            });
+            })?.Dispose();
             return true;
         }
         catch (Exception exception)

@@ -1,9 +1,12 @@
+using System.Text.Json.Serialization;
+
 namespace GlassVideoPlayer;
 
 /// <summary>
 /// settings.json: read and written with the default JsonSerializer options.
 /// Per-file dictionaries are keyed by the full path of the video.
 /// </summary>
+[JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)] // keeps the path-keyed dictionaries case-insensitive
 internal sealed class PlayerSettings
 {
     public int Volume { get; set; } = 100;

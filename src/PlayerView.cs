@@ -364,8 +364,8 @@ public partial class MainWindow
                     {
                         if (openSerial != _openSerial || !ReferenceEquals(_primaryProxyCancellation, proxyCancellation) || proxyCancellation.IsCancellationRequested)
                             return;
-                        int percent = Math.Clamp((int)Math.Round(value * 100), 0, ComparisonMonitorIntervalMs);
-                        if (percent < lastProxyProgressPercent + 10 && percent < ComparisonMonitorIntervalMs)
+                        int percent = Math.Clamp((int)Math.Round(value * 100), 0, 100);
+                        if (percent < lastProxyProgressPercent + 10 && percent < 100)
                             return;
                         lastProxyProgressPercent = percent;
                         if (!_hardInterfaceHidden)

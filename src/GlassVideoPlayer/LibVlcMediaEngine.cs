@@ -168,6 +168,7 @@ internal sealed class LibVlcMediaEngine : IMediaEngine, IAudioTrackSource, IVide
         try { _mediaPlayer.Stop(); } catch { }
         _mediaPlayer.Media = null;
         _media?.Dispose();
+        _media = null;
         _media = CreateConfiguredMedia(fullPath);
         _mediaPlayer.Media = _media;
         _mediaPlayer.Mute = true;

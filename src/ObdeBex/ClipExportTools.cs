@@ -135,7 +135,21 @@ internal static class ClipExportTools
 
     internal static string Quote(string value)
     {
-        return "\"" + value + "\"";
+        // One argument under the command-line rules that split ProcessStartInfo.Arguments: a quote is
+        // escaped, and so is each backslash that stands before a quote or the closing quote.
+        var quoted = new System.Text.StringBuilder("\"");
+        var backslashes = 0;
+        foreach (var character in value)
+        {
+            if (character == '\\')
+            {
+                backslashes++;
+                continue;
+            }
+            quoted.Append('\\', character == '"' ? backslashes * 2 + 1 : backslashes).Append(character);
+            backslashes = 0;
+        }
+        return quoted.Append('\\', backslashes * 2).Append('"').ToString();
     }
 
     internal static string FormatPreciseTime(double ms)

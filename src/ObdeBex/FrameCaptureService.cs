@@ -287,5 +287,5 @@ internal static class FrameCaptureService
     private static string ToFfmpegTime(TimeSpan time) =>
         $"{(int)time.TotalHours:00}:{time.Minutes:00}:{time.Seconds:00}.{time.Milliseconds:000}";
 
-    private static string Quote(string value) => "\"" + value + "\"";
+    private static string Quote(string value) => ClipExportTools.Quote(value);
 }

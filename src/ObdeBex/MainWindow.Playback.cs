@@ -46,7 +46,7 @@ public partial class MainWindow
             _player.IsMuted = true;
             _player.Play();
             await Task.Delay(75);
-            if (seekSerial != _seekPresentationSerial || _currentFile == null) return;
+            if (!OwnsPausedFrameRefresh(seekSerial, now) || _currentFile == null) return;
             if (!_isPlaying)
             {
                 try { _player.Pause(); } catch { }
@@ -55,7 +55,7 @@ public partial class MainWindow
         catch { }
         finally
         {
-            if (seekSerial == _seekPresentationSerial)
+            if (OwnsPausedFrameRefresh(seekSerial, now))
             {
                 RestorePausedFrameRefreshMute();
                 _player.ScrubbingEnabled = false;
@@ -63,6 +63,10 @@ public partial class MainWindow
             }
         }
     }
+
+    // A newer seek whose refresh was throttled leaves the pause and the mute to the refresh still in flight.
+    private bool OwnsPausedFrameRefresh(int seekSerial, DateTime started)
+        => seekSerial == _seekPresentationSerial || (_pausedFrameRefreshMuteActive && _lastPausedFrameRefresh == started);
 
     private void RestorePausedFrameRefreshMute()
     {

@@ -363,7 +363,7 @@ public partial class MainWindow
         if (!availability.IsAvailable)
         {
             RefreshCommandPaletteResults();
-            CommandPaletteStatusText.Text = availability.Reason;
+            CommandPaletteStatusText.Text = UiLocalization.Translate(availability.Reason, _settings.Language);
             CommandPaletteStatusText.Foreground = new SolidColorBrush(Color.FromArgb(215, 255, 159, 190));
             CommandPaletteSearchBox.Focus();
             return;

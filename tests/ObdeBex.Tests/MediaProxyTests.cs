@@ -30,6 +30,25 @@ public class MediaProxyTests(MediaFiles media)
         Assert.Empty(Directory.GetFiles(cache, ".obdebex-proxy-*"));
     }
 
+    [Fact]
+    public async Task QuotedFileNameGetsAProxyThatReplacesATruncatedCacheFile()
+    {
+        var cache = Directory.CreateDirectory(Path.Combine(media.Folder, "proxy-quoted")).FullName;
+        var source = Path.Combine(media.Folder, "say \"hi\" -an.mp4");
+        File.Copy(media.Uhd, source, true);
+        var cached = PlaybackProxyService.BuildCachePath(source, cache, PlaybackProxyService.PrimaryMaximumEdge, false);
+        File.WriteAllBytes(cached, new byte[1024]);
+
+        var result = await PlaybackProxyService.PrepareAsync(
+            source, MediaFiles.Ffmpeg, MediaFiles.Ffprobe, cache, PlaybackProxyService.PrimaryMaximumEdge, false,
+            CancellationToken.None);
+
+        Assert.True(result.IsProxy);
+        Assert.Equal(cached, result.PlaybackPath);
+        var proxy = await MediaInfoService.LoadAsync(cached, MediaFiles.Ffprobe, 0, 0, 0, CancellationToken.None);
+        Assert.Equal((1920, 1080), (proxy.Width, proxy.Height));
+    }
+
     [Theory]
     [InlineData(false, PlaybackProxyService.PrimaryMaximumEdge)]
     [InlineData(true, 0)]

@@ -92,8 +92,8 @@ internal sealed partial class DiagnosticBundleBuilder : IDiagnosticBundleBuilder
                 FileShare.ReadWrite | FileShare.Delete);
             int length = (int)Math.Min(stream.Length, MaximumLogBytes);
             byte[] bytes = new byte[length];
-            stream.Read(bytes, 0, length);
-            string redacted = Redact(Encoding.UTF8.GetString(bytes));
+            length = stream.ReadAtLeast(bytes, length, throwOnEndOfStream: false);
+            string redacted = Redact(Encoding.UTF8.GetString(bytes, 0, length));
             return Encoding.UTF8.GetBytes(redacted);
         }
         catch

@@ -128,6 +128,12 @@ internal sealed class InterfaceScaleService
     private static double? CaptureFinite(double value) =>
         double.IsNaN(value) || double.IsInfinity(value) ? null : value;
 
+    // An inherited font size follows its scaled parent; scaling it again would compound the scale.
+    private static double? CaptureOwnFontSize(DependencyObject element, DependencyProperty property) =>
+        DependencyPropertyHelper.GetValueSource(element, property).BaseValueSource == BaseValueSource.Inherited
+            ? null
+            : (double)element.GetValue(property);
+
     private sealed record FrameworkMetrics(
         double? Width,
         double? Height,
@@ -156,29 +162,29 @@ internal sealed class InterfaceScaleService
     }
 
     private sealed record ControlMetrics(
-        double FontSize,
+        double? FontSize,
         Thickness Padding,
         Thickness BorderThickness)
     {
         public static ControlMetrics Capture(Control control) =>
-            new(control.FontSize, control.Padding, control.BorderThickness);
+            new(CaptureOwnFontSize(control, Control.FontSizeProperty), control.Padding, control.BorderThickness);
 
         public void Apply(Control control, double scale)
         {
-            control.FontSize = ScaleMetric(FontSize, scale);
+            if (FontSize is { } fontSize) control.FontSize = ScaleMetric(fontSize, scale);
             control.Padding = ScaleThickness(Padding, scale);
             control.BorderThickness = ScaleThickness(BorderThickness, scale);
         }
     }
 
-    private sealed record TextMetrics(double FontSize, double? LineHeight)
+    private sealed record TextMetrics(double? FontSize, double? LineHeight)
     {
         public static TextMetrics Capture(TextBlock textBlock) =>
-            new(textBlock.FontSize, CaptureFinite(textBlock.LineHeight));
+            new(CaptureOwnFontSize(textBlock, TextBlock.FontSizeProperty), CaptureFinite(textBlock.LineHeight));
 
         public void Apply(TextBlock textBlock, double scale)
         {
-            textBlock.FontSize = ScaleMetric(FontSize, scale);
+            if (FontSize is { } fontSize) textBlock.FontSize = ScaleMetric(fontSize, scale);
             if (LineHeight is { } lineHeight)
                 textBlock.LineHeight = ScaleMetric(lineHeight, scale);
         }

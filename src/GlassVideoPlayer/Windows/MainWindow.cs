@@ -227,7 +227,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (!(_player is IAudioTrackSource) && !_externalAudioActive)
+        if (!(_player is IAudioTrackSource { AudioTracks.Count: > 0 }) && !_externalAudioActive)
             ActivateExternalAudio(Math.Max(0.0, CurrentMs), _isPlaying);
 
         var key = GetPlaybackPositionKey(_currentFile);

@@ -108,12 +108,15 @@ internal sealed class LibVlcWpfFramePresenter : IDisposable {
                     break;
                 }
             }
+            // A picture that was locked and never displayed (a dropped late frame) gives its slot back.
+            selected ??= _presentationBuffers.FirstOrDefault(candidate => !candidate.Ready && candidate.Sequence == 0);
             if (selected == null) {
                 Marshal.WriteIntPtr(planes, _discardBuffer.Pointer);
                 return _discardBuffer.Pointer;
             }
             selected.Busy = true;
             selected.Ready = false;
+            selected.Sequence = 0;
             Marshal.WriteIntPtr(planes, selected.Pointer);
             return selected.Pointer;
         }

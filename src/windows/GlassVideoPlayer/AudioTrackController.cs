@@ -97,7 +97,11 @@ internal sealed class AudioTrackController : IDisposable
                 return false;
             }
 
-            _generation++;
+            lock (_gate)
+            {
+                // The gate waits out a start step in flight; the new generation stops the next one.
+                _generation++;
+            }
             _startReady = false;
             _preferredTrackId = preferredTrackId;
             _tracks = Array.Empty<AudioTrackOption>();
@@ -200,31 +204,38 @@ internal sealed class AudioTrackController : IDisposable
     {
         // VLC can ignore track/time requests until its pipeline is primed. Retry once a
         // few frames have elapsed; otherwise a newly selected loop keeps the old track.
+        // Each step holds the gate, so Prepare, ReleaseMedia and Dispose cannot swap the player under it.
         await Task.Delay(45).ConfigureAwait(false);
-        if (_disposed || generation != _generation || _player == null)
-        {
-            return;
-        }
         try
         {
-            _player.Time = positionMs;
-            ApplyPreferredTrack();
-            RefreshTracks();
-            if (!shouldPlay)
+            lock (_gate)
             {
-                // The Rust SilentAudioClock owns paused playback. LibVLC's
-                // endpoint remains muted here.
-                _player.SetPause(true);
+                if (_disposed || generation != _generation || _player == null)
+                {
+                    return;
+                }
+                _player.Time = positionMs;
+                ApplyPreferredTrack();
+                RefreshTracks();
+                if (!shouldPlay)
+                {
+                    // The Rust SilentAudioClock owns paused playback. LibVLC's
+                    // endpoint remains muted here.
+                    _player.SetPause(true);
+                }
+                _player.Volume = _desiredVolume;
             }
-            _player.Volume = _desiredVolume;
             await Task.Delay(35).ConfigureAwait(false);
-            if (_disposed || generation != _generation || _player == null)
+            lock (_gate)
             {
-                return;
+                if (_disposed || generation != _generation || _player == null)
+                {
+                    return;
+                }
+                _player.Volume = _desiredVolume;
+                _player.Mute = false;
+                _startReady = true;
             }
-            _player.Volume = _desiredVolume;
-            _player.Mute = false;
-            _startReady = true;
             PlaybackDiagnostics.Info(
                 "audio",
                 "start.ready",
@@ -237,11 +248,14 @@ internal sealed class AudioTrackController : IDisposable
             // play/pause transition. Re-assert only the selected track; never
             // restart the decoder or create another Direct3D/video surface.
             await Task.Delay(220).ConfigureAwait(false);
-            if (!_disposed && generation == _generation)
+            lock (_gate)
             {
-                _player.Volume = _desiredVolume;
-                ApplyPreferredTrack();
-                RefreshTracks();
+                if (!_disposed && generation == _generation)
+                {
+                    _player.Volume = _desiredVolume;
+                    ApplyPreferredTrack();
+                    RefreshTracks();
+                }
             }
         }
         catch (Exception ex)
@@ -350,18 +364,24 @@ internal sealed class AudioTrackController : IDisposable
     private async Task UnmuteAfterSeekAsync(int generation)
     {
         await Task.Delay(70).ConfigureAwait(false);
-        if (_disposed || generation != _generation || _player == null)
-        {
-            return;
-        }
         try
         {
-            _player.Volume = _desiredVolume;
-            _player.Mute = false;
-            await Task.Delay(180).ConfigureAwait(false);
-            if (!_disposed && generation == _generation && _player != null)
+            lock (_gate)
             {
+                if (_disposed || generation != _generation || _player == null)
+                {
+                    return;
+                }
                 _player.Volume = _desiredVolume;
+                _player.Mute = false;
+            }
+            await Task.Delay(180).ConfigureAwait(false);
+            lock (_gate)
+            {
+                if (!_disposed && generation == _generation && _player != null)
+                {
+                    _player.Volume = _desiredVolume;
+                }
             }
         }
         catch
@@ -409,7 +429,10 @@ internal sealed class AudioTrackController : IDisposable
     /// </summary>
     public void ReleaseMedia()
     {
-        _generation++;
+        lock (_gate)
+        {
+            _generation++;
+        }
         _startReady = false;
         _preferredTrackId = null;
         lock (_gate)
@@ -656,8 +679,11 @@ internal sealed class AudioTrackController : IDisposable
         {
             return;
         }
-        _disposed = true;
-        _generation++;
+        lock (_gate)
+        {
+            _disposed = true;
+            _generation++;
+        }
         PlaybackDiagnostics.Info("audio", "engine.disposing", ("generation", _generation));
         try { _player?.Stop(); } catch { /* shutdown */ }
         _player?.Dispose();

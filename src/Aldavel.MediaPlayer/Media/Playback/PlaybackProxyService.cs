@@ -139,9 +139,9 @@ internal static class PlaybackProxyService
                     return Original(normalizedPath, sourceWidth, sourceHeight);
                 }
 
-                if (!File.Exists(output))
+                if (!IsValidProxy(output))
                 {
-                    File.Move(temporary, output);
+                    File.Move(temporary, output, true);
                 }
                 else
                 {
@@ -304,5 +304,5 @@ internal static class PlaybackProxyService
         }
     }
 
-    private static string Quote(string value) => "\"" + value + "\"";
+    private static string Quote(string value) => ClipExportTools.Quote(value);
 }
