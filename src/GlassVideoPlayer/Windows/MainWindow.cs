@@ -233,7 +233,7 @@ public partial class MainWindow : Window
         var key = GetPlaybackPositionKey(_currentFile);
         _settings.AudioTrackSelections[key] = track.Id;
         while (_settings.AudioTrackSelections.Count > 500)
-            _settings.AudioTrackSelections.Remove(_settings.AudioTrackSelections.Keys.First());
+            _settings.AudioTrackSelections.Remove(_settings.AudioTrackSelections.Keys.First(stored => !string.Equals(stored, key, StringComparison.OrdinalIgnoreCase)));
         SavePlayerSettings();
 
         UpdateAudioTrackUi();
