@@ -269,6 +269,9 @@ internal sealed class LibVlcMediaEngine : IMediaEngine, IAudioTrackSource, IVide
         }
         if (sourceWidth <= 0 || sourceHeight <= 0)
             throw new InvalidOperationException("LibVLC не смог определить размер видеопотока до запуска.");
+        // The frame buffer has square pixels: widen non-square (anamorphic) samples to their display shape.
+        if (video.Data.Video.SarNum > 0 && video.Data.Video.SarDen > 0 && video.Data.Video.SarNum != video.Data.Video.SarDen)
+            sourceWidth = checked((int)Math.Round(sourceWidth * (double)video.Data.Video.SarNum / video.Data.Video.SarDen));
         var output = VideoPresentationSizing.FitWithinMaximumEdge(sourceWidth, sourceHeight, _maximumPresentationEdge, video.Data.Video.Orientation);
         _framePresenter.Configure(output.Width, output.Height);
         RefreshAudioTracksFromMedia(media);

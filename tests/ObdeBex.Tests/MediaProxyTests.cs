@@ -49,6 +49,21 @@ public class MediaProxyTests(MediaFiles media)
         Assert.Equal((1920, 1080), (proxy.Width, proxy.Height));
     }
 
+    [Fact]
+    public async Task PortraitPhoneClipKeepsItsShapeInTheProxy()
+    {
+        var cache = Directory.CreateDirectory(Path.Combine(media.Folder, "proxy-rotated")).FullName;
+        var source = media.Make("rotated.mp4", $"-i \"{media.Uhd}\" -c copy -metadata:s:v:0 rotate=90");
+
+        var result = await PlaybackProxyService.PrepareAsync(
+            source, MediaFiles.Ffmpeg, MediaFiles.Ffprobe, cache, PlaybackProxyService.PrimaryMaximumEdge, false,
+            CancellationToken.None);
+
+        Assert.True(result.IsProxy);
+        var proxy = await MediaInfoService.LoadAsync(result.PlaybackPath, MediaFiles.Ffprobe, 0, 0, 0, CancellationToken.None);
+        Assert.Equal((1080, 1920), (proxy.Width, proxy.Height));
+    }
+
     [Theory]
     [InlineData(false, PlaybackProxyService.PrimaryMaximumEdge)]
     [InlineData(true, 0)]

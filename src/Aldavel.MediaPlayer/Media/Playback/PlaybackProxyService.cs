@@ -210,12 +210,15 @@ internal static class PlaybackProxyService
         var acceleration = hardwareDecode
             ? "-hwaccel cuda -hwaccel_output_format cuda "
             : string.Empty;
+        // ffmpeg turns a rotated source upright before the filters, so the software scale fits either orientation.
+        var edge = Math.Max(target.Width, target.Height);
+        var fit = $"{edge}:{edge}:force_original_aspect_ratio=decrease:force_divisible_by=2";
         var videoFilter = hardwareDecode
             ? $"scale_cuda={target.Width}:{target.Height},hwdownload,format=nv12,format=yuv420p"
             : toneMapHdr
             ? "zscale=t=linear:npl=100,format=gbrpf32le,zscale=p=bt709," +
-              $"tonemap=tonemap=hable:desat=0,zscale=t=bt709:m=bt709:r=tv,scale={target.Width}:{target.Height}:flags=fast_bilinear,format=yuv420p"
-            : $"scale={target.Width}:{target.Height}:flags=fast_bilinear,format=yuv420p";
+              $"tonemap=tonemap=hable:desat=0,zscale=t=bt709:m=bt709:r=tv,scale={fit}:flags=fast_bilinear,format=yuv420p"
+            : $"scale={fit}:flags=fast_bilinear,format=yuv420p";
         var audio = includeAudio ? "-map 0:a? -c:a copy " : "-an ";
         return "-hide_banner -loglevel error -nostdin -y " +
                acceleration +
