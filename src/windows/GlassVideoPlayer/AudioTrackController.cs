@@ -432,11 +432,8 @@ internal sealed class AudioTrackController : IDisposable
         lock (_gate)
         {
             _generation++;
-        }
-        _startReady = false;
-        _preferredTrackId = null;
-        lock (_gate)
-        {
+            _startReady = false;
+            _preferredTrackId = null;
             _tracks = Array.Empty<AudioTrackOption>();
         }
 
