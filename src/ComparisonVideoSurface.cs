@@ -9,8 +9,6 @@ namespace GlassVideoPlayer;
 /// </summary>
 internal sealed class ComparisonVideoSurface : Grid, IDisposable
 {
-    private const int MaximumPresentationEdge = 0;
-
     private readonly VideoFrameSurface _frameSurface;
     private IPlayerController? _player;
     private Uri? _source;
@@ -188,7 +186,7 @@ internal sealed class ComparisonVideoSurface : Grid, IDisposable
             return _player;
         }
 
-        _player = new PlayerController(new LibVlcMediaEngine(_frameSurface, MaximumPresentationEdge));
+        _player = new PlayerController(new LibVlcMediaEngine(_frameSurface, VideoPresentationSizing.ComparisonMaximumEdge));
         _player.MediaOpened += Player_MediaOpened;
         _player.MediaEnded += Player_MediaEnded;
         _player.MediaFailed += Player_MediaFailed;

@@ -198,7 +198,7 @@ public partial class MainWindow : Window
         DateTime now = DateTime.UtcNow;
         bool duplicateSeek = double.IsFinite(_comparisonLastSeekTargetMs)
             && Math.Abs(_comparisonLastSeekTargetMs - targetMs) <= 12d
-            && (now - _comparisonLastHardSeekUtc).TotalMilliseconds < 1200d;
+            && (now - _comparisonLastHardSeekUtc).TotalMilliseconds < ComparisonDuplicateSeekGuardMs;
         bool seek = force && VideoComparisonService.NeedsResync(actualMs, targetMs, false) && !duplicateSeek;
         if (!force && _isPlaying)
         {
@@ -208,7 +208,7 @@ public partial class MainWindow : Window
                 _comparisonDriftBreachSamples = 0;
 
             seek = _comparisonDriftBreachSamples >= ComparisonDriftSamplesBeforeRecovery
-                && (now - _comparisonLastHardSeekUtc).TotalMilliseconds >= 8000d;
+                && (now - _comparisonLastHardSeekUtc).TotalMilliseconds >= ComparisonRecoveryCooldownMs;
         }
 
         if (seek)

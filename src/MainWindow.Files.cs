@@ -431,7 +431,7 @@ public partial class MainWindow
             ShowIndicator("Перетащи файл · " + Path.GetFileName(source), 2400);
             var effects = DragDrop.DoDragDrop(CurrentFileDragHandle, data, DragDropEffects.Copy);
             if ((effects & DragDropEffects.Copy) != 0)
-                ShowIndicator("Файл передан", ComparisonMetadataDelayMs);
+                ShowIndicator("Файл передан", 1800);
         }
         catch (Exception ex)
         {

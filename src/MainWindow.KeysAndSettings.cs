@@ -511,7 +511,7 @@ namespace GlassVideoPlayer
             RefreshBindingDependentUi();
             UpdateSubtitleUi();
             ApplyUiLanguage();
-            ShowIndicator(UiLocalization.Translate("Language", normalized) + ": " + UiLocalization.GetNativeName(normalized), ComparisonMetadataDelayMs);
+            ShowIndicator(UiLocalization.Translate("Language", normalized) + ": " + UiLocalization.GetNativeName(normalized), 1800);
         }
 
 

@@ -306,8 +306,8 @@ public partial class MainWindow
         _isPlaying = false;
         _ended = false;
         _primaryGraphEnded = false;
-        _aMs = -1;
-        _bMs = -1;
+        _aMs = ABRangeRules.UnsetMs;
+        _bMs = ABRangeRules.UnsetMs;
         _primarySurfaceEnabled = false;
         RefreshNativeVideoVisibility();
         ResetSubtitleSession();

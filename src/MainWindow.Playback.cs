@@ -113,7 +113,7 @@ public partial class MainWindow
                 CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
             {
                 if (qualityMode == SeekPreviewQualityMode.Fast)
-                    extractionCancellation.CancelAfter(300);
+                    extractionCancellation.CancelAfter(FrameCaptureService.FastSeekPreviewExtractionDeadlineMs);
                 capture = await Task.Run(() => FrameCaptureService.ExtractSeekPreviewAsync(
                     ffmpeg, file, TimeSpan.FromMilliseconds(targetMs), qualityMode,
                     extractionCancellation.Token),
@@ -126,7 +126,7 @@ public partial class MainWindow
                     seekSerial == _seekPresentationSerial)
                     PlaybackDiagnostics.Info("seek", "preview.deadline",
                         ("serial", openSerial), ("targetMs", targetMs),
-                        ("deadlineMs", 300));
+                        ("deadlineMs", FrameCaptureService.FastSeekPreviewExtractionDeadlineMs));
                 return;
             }
             if (!capture.Success || capture.Bitmap == null ||
@@ -144,7 +144,7 @@ public partial class MainWindow
                 PlaybackDiagnostics.Info("seek", "preview.discarded-late",
                     ("serial", openSerial), ("targetMs", targetMs),
                     ("elapsedMs", elapsed.TotalMilliseconds),
-                    ("displayDeadlineMs", 180));
+                    ("displayDeadlineMs", FrameCaptureService.FastSeekPreviewDisplayDeadlineMs));
                 return;
             }
 
@@ -228,7 +228,7 @@ public partial class MainWindow
             !_resumeSeekPending &&
             now >= _audioResyncNotBeforeUtc)
         {
-            if ((now - _audioLastSyncCheckUtc).TotalMilliseconds >= 650)
+            if ((now - _audioLastSyncCheckUtc).TotalMilliseconds >= AudioMonitorIntervalMs)
             {
                 _audioLastSyncCheckUtc = now;
                 var videoMs = Math.Max(0, CurrentMs);
@@ -251,7 +251,7 @@ public partial class MainWindow
 
         if (_comparisonActive && _comparisonMediaOpened && _isPlaying && !_timelineScrubActive)
         {
-            if ((DateTime.UtcNow - _comparisonLastSyncUtc).TotalMilliseconds >= 100)
+            if ((DateTime.UtcNow - _comparisonLastSyncUtc).TotalMilliseconds >= ComparisonMonitorIntervalMs)
             {
                 _comparisonLastSyncUtc = DateTime.UtcNow;
                 SyncComparisonPosition(false, false);
@@ -277,7 +277,7 @@ public partial class MainWindow
             _playbackTelemetry.ObserveAudioDrift(null, null);
 
         if (_lastRuntimeTelemetrySampleAt == null ||
-            (monotonic - _lastRuntimeTelemetrySampleAt.Value).TotalMilliseconds >= 1000)
+            (monotonic - _lastRuntimeTelemetrySampleAt.Value).TotalMilliseconds >= RuntimeTelemetrySampleIntervalMs)
         {
             _lastRuntimeTelemetrySampleAt = monotonic;
             try

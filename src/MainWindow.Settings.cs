@@ -162,7 +162,7 @@ public partial class MainWindow
             ? "{video}"
             : _settings.FrameExport.NameTemplate.Trim();
         _settings.FrameExport.IntervalSeconds = Math.Clamp(_settings.FrameExport.IntervalSeconds, 0.04, 86400);
-        _settings.FrameExport.Count = Math.Clamp(_settings.FrameExport.Count, 1, 2000);
+        _settings.FrameExport.Count = Math.Clamp(_settings.FrameExport.Count, 1, FrameExportService.MaximumSeriesFrames);
         _settings.FrameExport.ContactColumns = Math.Clamp(_settings.FrameExport.ContactColumns, 1, 10);
         _settings.QuickScreenshot ??= new QuickScreenshotSettings();
         if (!Enum.TryParse<FrameImageFormat>(_settings.QuickScreenshot.Format, true, out _))
@@ -170,10 +170,10 @@ public partial class MainWindow
         _settings.QuickFileActions ??= new QuickFileActionSettings();
         _settings.QuickFileActions.ActionFolders ??= new List<string>();
         _settings.QuickFileActions.ActionFolders = _settings.QuickFileActions.ActionFolders
-            .Take(2)
+            .Take(FileActionFolderSlots)
             .Select(NormalizeConfiguredActionFolder)
             .ToList();
-        while (_settings.QuickFileActions.ActionFolders.Count < 2)
+        while (_settings.QuickFileActions.ActionFolders.Count < FileActionFolderSlots)
             _settings.QuickFileActions.ActionFolders.Add(null);
         if (_settings.UserBindingPreset != null &&
             !KeyBindingPresetService.TryRestore(_settings.UserBindingPreset, _bindingDefinitions, out _, out _))

@@ -390,7 +390,7 @@ public partial class MainWindow : Window
             ComparisonSurface.Source = new Uri(proxyResult.PlaybackPath, UriKind.Absolute);
             ComparisonSurface.Play();
             if (announce)
-                ShowIndicator("Открываю видео B…", ComparisonMetadataDelayMs);
+                ShowIndicator("Открываю видео B…", 1800);
         }
         catch (Exception exception)
         {
@@ -491,7 +491,7 @@ public partial class MainWindow : Window
 
         LoadComparisonMetadataAsync(loadSerial, openedFile);
         BeginComparisonColorRangeProbe(openedFile, loadSerial);
-        ShowIndicator("Сравнение A / B готово", ComparisonMetadataDelayMs);
+        ShowIndicator("Сравнение A / B готово", 1800);
     }
 
     private void ComparisonSurface_MediaEnded(object? sender, EventArgs e)

@@ -272,7 +272,7 @@ internal static class PlaybackProxyService
         try
         {
             var files = new DirectoryInfo(directory)
-                .EnumerateFiles("obdebex-v3-*.mkv", SearchOption.TopDirectoryOnly)
+                .EnumerateFiles($"obdebex-{CacheSchema}-*.mkv", SearchOption.TopDirectoryOnly)
                 .OrderByDescending(file => file.LastAccessTimeUtc)
                 .ThenByDescending(file => file.LastWriteTimeUtc)
                 .ToArray();
