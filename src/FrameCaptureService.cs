@@ -127,7 +127,7 @@ internal static class FrameCaptureService
         CancellationToken cancellationToken)
     {
         var pixelFormat = format == FrameImageFormat.Png ? "rgba" : "yuv420p";
-        var toneMap = toneMapHdr ? "zscale=t=linear:npl=100,format=gbrpf32le,zscale=p=bt709," +
+        var videoFilter = toneMapHdr ? "zscale=t=linear:npl=100,format=gbrpf32le,zscale=p=bt709," +
             "tonemap=tonemap=hable:desat=0,zscale=t=bt709:m=bt709:r=tv,scale='round(ih*dar)':ih,setsar=1,format=" + pixelFormat
             : $"scale='round(ih*dar)':ih,setsar=1,format={pixelFormat}";
         var encoder = format switch
@@ -138,7 +138,7 @@ internal static class FrameCaptureService
         };
 
         var args = $"-hide_banner -loglevel error -nostdin -y -ss {ToFfmpegTime(position)} -i {Quote(input)} " +
-                   $"-map 0:v:0 -an -sn -dn -frames:v 1 -vf \"{toneMap}\" " +
+                   $"-map 0:v:0 -an -sn -dn -frames:v 1 -vf \"{videoFilter}\" " +
                    $"{encoder} {Quote(output)}";
         var result = await ExternalProcessRunner.RunAsync(ffmpeg, args, cancellationToken).ConfigureAwait(false);
         if (result.Cancelled) return new FrameFileExportResult(false, null, true);

@@ -193,13 +193,13 @@ namespace GlassVideoPlayer
 
             const int gap = 12;
             const int margin = 22;
-            const int maximum = 15956;
+            const int maximumRowWidth = 15956;
             double maximumAspect = Math.Max(0.15, frames.Max(frame => frame.Bitmap.PixelWidth / (double)Math.Max(1, frame.Bitmap.PixelHeight)));
             double heightRatio = 1 / maximumAspect;
             foreach (ContactSheetFrame frame in frames)
                 heightRatio = Math.Max(heightRatio, frame.Bitmap.PixelHeight / (double)Math.Max(1, frame.Bitmap.PixelWidth));
 
-            int tileWidth = (maximum - gap * (columns - 1)) / columns;
+            int tileWidth = (maximumRowWidth - gap * (columns - 1)) / columns;
             double tileHeightLimit = (MaximumBitmapDimension - 102d - gap * (rows - 1)) / rows;
             int imageWidth = Math.Clamp((int)Math.Floor(Math.Min(360d, Math.Min(tileWidth, (tileHeightLimit - 30d) / heightRatio))), 80, 360);
             int imageHeight = Math.Max(45, (int)Math.Ceiling(imageWidth * heightRatio));

@@ -68,7 +68,7 @@ private bool _subtitleLoadInProgress;
 private int _subtitleSelectionSerial;
 private string? _lastSubtitleText;
 private const int SubtitleAutoloadDelayMs = 750;
-private (bool CanControlFrames, bool OpticalActive, bool InputLayerVisible, ComparisonViewMode ComparisonMode)? _lastControlPresentation;
+private (bool ControlsVisible, bool Fullscreen, bool ComparisonActive, ComparisonViewMode ComparisonMode)? _lastControlPresentation;
 private TimeSpan? _lastRuntimeTelemetrySampleAt;
 private CancellationTokenSource? _performanceMetadataCancellation;
 private const int RuntimeTelemetrySampleIntervalMs = 1_000;

@@ -207,9 +207,9 @@ namespace GlassVideoPlayer
         {
             if (!AldavelEdition.HasProFeatures || _durationMs <= 0) return; // FREE
             _aMs = CurrentMs;
-            bool alignedAtStart = NormalizeABPoints(true);
+            bool adjustmentAnnounced = NormalizeABPoints(true);
             UpdateMarkerVisibility();
-            if (!alignedAtStart)
+            if (!adjustmentAnnounced)
             {
                 ShowIndicator("A = " + FormatPreciseTime(_aMs), 1350);
             }
@@ -219,9 +219,9 @@ namespace GlassVideoPlayer
         {
             if (!AldavelEdition.HasProFeatures || _durationMs <= 0) return; // FREE
             _bMs = CurrentMs;
-            bool alignedAtEnd = NormalizeABPoints(true);
+            bool adjustmentAnnounced = NormalizeABPoints(true);
             UpdateMarkerVisibility();
-            if (!alignedAtEnd)
+            if (!adjustmentAnnounced)
             {
                 ShowIndicator("B = " + FormatPreciseTime(_bMs), 1350);
             }

@@ -496,14 +496,14 @@ namespace GlassVideoPlayer
             try
             {
                 var verified = await _aldavelPlatform.DownloadAndVerifyUpdateAsync(_pendingUpdate, cancellation.Token);
-                var signatureWarning = verified.Claims.CodeSigning.Status == "local_test"
+                var installConfirmation = verified.Claims.CodeSigning.Status == "local_test"
                     ? Localized(
                         $"Local test version {verified.Claims.Version} passed Ed25519 manifest and SHA-256 verification. ObdeBex will close for installation and reopen automatically. Continue?",
                         $"Локальная тестовая версия {verified.Claims.Version} прошла проверку Ed25519 manifest и SHA-256. ObdeBex закроется для установки и откроется автоматически. Продолжить?")
                     : Localized(
                         $"Version {verified.Claims.Version} passed manifest, checksum and Windows signature verification. ObdeBex will close for installation and reopen automatically. Continue?",
                         $"Версия {verified.Claims.Version} прошла проверку manifest, checksum и подписи Windows. ObdeBex закроется для установки и откроется автоматически. Продолжить?");
-                if (MessageBox.Show(signatureWarning, AppName, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes)
+                if (MessageBox.Show(installConfirmation, AppName, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes)
                     == MessageBoxResult.Yes)
                 {
                     await _aldavelPlatform.LaunchVerifiedUpdateAsync(verified, cancellation.Token);

@@ -108,8 +108,8 @@ namespace GlassVideoPlayer
             try { fullPath = Path.GetFullPath(file); }
             catch { ShowIndicator("Некорректный путь к SRT", 2200); return; }
             SubtitleTrackOption track = new("external:" + fullPath, "SRT · " + Path.GetFileName(fullPath), SubtitleSourceKind.Manual, fullPath);
-            int existing = _subtitleTracks.FindIndex(existing => string.Equals(existing.Id, track.Id, StringComparison.OrdinalIgnoreCase));
-            if (existing >= 0) track = _subtitleTracks[existing];
+            int existingIndex = _subtitleTracks.FindIndex(existing => string.Equals(existing.Id, track.Id, StringComparison.OrdinalIgnoreCase));
+            if (existingIndex >= 0) track = _subtitleTracks[existingIndex];
             else _subtitleTracks.Insert(0, track);
             await LoadSubtitleTrackAsync(track, switchTrack: true, enableAfterLoad: true);
         }

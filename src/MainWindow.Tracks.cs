@@ -94,7 +94,7 @@ public partial class MainWindow : Window
         PlaybackDiagnostics.Warning("audio", "controller.failed", ("serial", _openSerial), ("reason", message), ("audioMs", _audioTracks.Time));
         Dispatcher.BeginInvoke(new Action(() =>
         {
-            bool wasAlreadyMuted = _externalAudioActive;
+            bool externalAudioWasActive = _externalAudioActive;
             _externalAudioPrepared = false;
             _externalAudioActive = false;
             ResetStartupAudioSync();
@@ -106,10 +106,10 @@ public partial class MainWindow : Window
             AudioTrackOverlay.Visibility = Visibility.Collapsed;
             AudioTrackButton.Visibility = Visibility.Collapsed;
             AudioTrackListPanel.Children.Clear();
-            var key = UiLocalization.Translate(message, _settings.Language);
-            ShowIndicator(wasAlreadyMuted
-                ? Localized(key + " · switched to the primary track", key + " · включена основная дорожка")
-                : key, 2600);
+            var localizedMessage = UiLocalization.Translate(message, _settings.Language);
+            ShowIndicator(externalAudioWasActive
+                ? Localized(localizedMessage + " · switched to the primary track", localizedMessage + " · включена основная дорожка")
+                : localizedMessage, 2600);
         }), DispatcherPriority.Background);
     }
 
@@ -276,8 +276,7 @@ public partial class MainWindow : Window
 
     private void BeginSubtitleAutoload(string file, int openSerial)
     {
-        var cancellation = EnsureSubtitleCancellation();
-        _ = AutoloadSubtitleAsync(file, openSerial, cancellation.Token);
+        _ = AutoloadSubtitleAsync(file, openSerial, EnsureSubtitleCancellation().Token);
     }
 
     private async Task AutoloadSubtitleAsync(string file, int openSerial, CancellationToken cancellationToken)
@@ -295,10 +294,10 @@ public partial class MainWindow : Window
 
             if (_settings.Subtitles.AutoLoadSidecar && _subtitleDocument == null && _activeSubtitleTrackId == null)
             {
-                var rememberedSubtitle = _subtitleTracks.FirstOrDefault(track =>
+                var firstSidecar = _subtitleTracks.FirstOrDefault(track =>
                     track.SourceKind == SubtitleSourceKind.Sidecar && track.IsSupported);
-                if (rememberedSubtitle != null)
-                    await LoadSubtitleTrackAsync(rememberedSubtitle, false, _settings.Subtitles.Enabled);
+                if (firstSidecar != null)
+                    await LoadSubtitleTrackAsync(firstSidecar, false, _settings.Subtitles.Enabled);
             }
         }
         catch (OperationCanceledException)
@@ -380,8 +379,7 @@ public partial class MainWindow : Window
         if (file == null || !File.Exists(file)) return;
 
         int openSerial = _openSerial;
-        var cancellation = EnsureSubtitleCancellation();
-        var cancellationToken = cancellation.Token;
+        var cancellationToken = EnsureSubtitleCancellation().Token;
         try
         {
             var sidecars = await Task.Run(() => SubtitleService.FindSidecarFiles(file), cancellationToken);
@@ -457,8 +455,7 @@ public partial class MainWindow : Window
         var file = _currentFile;
         int openSerial = _openSerial;
         int selectionSerial = ++_subtitleSelectionSerial;
-        var cancellation = EnsureSubtitleCancellation();
-        var cancellationToken = cancellation.Token;
+        var cancellationToken = EnsureSubtitleCancellation().Token;
         string? extractedFile = null;
         string? failureStatus = null;
         _subtitleLoadInProgress = true;

@@ -95,7 +95,7 @@ internal sealed class PlaybackPositionClock
             }
             var extrapolated = Project(timestampMs);
             var positionChanged = !_hasNativeSample || Math.Abs(nativePositionMs - _nativePositionMs) >= .5;
-            var backwardsNativeClamp = _hasNativeSample && nativePositionMs < _nativePositionMs - .5;
+            var nativeMovedBackwards = _hasNativeSample && nativePositionMs < _nativePositionMs - .5;
             if (positionChanged)
             {
                 _anchorPositionMs = nativePositionMs;
@@ -103,7 +103,7 @@ internal sealed class PlaybackPositionClock
                 _nativePositionMs = nativePositionMs;
                 _nativeTimestampMs = timestampMs;
                 _hasNativeSample = true;
-                if (backwardsNativeClamp)
+                if (nativeMovedBackwards)
                 {
                     _lastReportedMs = nativePositionMs;
                 }
@@ -114,7 +114,7 @@ internal sealed class PlaybackPositionClock
                 _anchorPositionMs = extrapolated;
                 _anchorTimestampMs = timestampMs;
             }
-            if (!advancing && _advancing && !backwardsNativeClamp)
+            if (!advancing && _advancing && !nativeMovedBackwards)
             {
                 // When stopping, keep the timeline where it was last shown.
                 _anchorPositionMs = Math.Max(_anchorPositionMs, extrapolated);
@@ -123,7 +123,7 @@ internal sealed class PlaybackPositionClock
             _advancing = advancing;
             var projectedNow = Project(timestampMs);
             // Keep the reported position monotonic unless the native position moved backwards.
-            if (!backwardsNativeClamp)
+            if (!nativeMovedBackwards)
             {
                 projectedNow = Math.Max(projectedNow, _lastReportedMs);
             }

@@ -418,12 +418,12 @@ internal static class UiLocalization
     private static IReadOnlyList<TemplateMatcher> BuildTemplateMatchers()
     {
         var matchers = new List<TemplateMatcher>();
-        foreach ((string template, string english) in
+        foreach ((string template, string translation) in
             Packs.Values.SelectMany(pack => pack.Templates)
                 .Concat(Packs[English].TemplateAliases.Select(
                     pair => new KeyValuePair<string, string>(pair.Value, pair.Key))))
         {
-            int[] indexes = Regex.Matches(english, @"\{(?<index>\d+)\}")
+            int[] indexes = Regex.Matches(translation, @"\{(?<index>\d+)\}")
                 .Select(match => int.Parse(match.Groups["index"].Value, CultureInfo.InvariantCulture))
                 .Distinct()
                 .OrderBy(index => index)
@@ -434,7 +434,7 @@ internal static class UiLocalization
             }
 
             int argumentCount = indexes[^1] + 1;
-            string pattern = Regex.Escape(english);
+            string pattern = Regex.Escape(translation);
             foreach (int index in indexes)
             {
                 pattern = pattern.Replace(
@@ -446,7 +446,7 @@ internal static class UiLocalization
                 template,
                 new Regex("^" + pattern + "$", RegexOptions.Singleline | RegexOptions.CultureInvariant),
                 argumentCount,
-                english.Length - indexes.Length * 3));
+                translation.Length - indexes.Length * 3));
         }
         return matchers.OrderByDescending(matcher => matcher.LiteralLength).ToArray();
     }
