@@ -568,10 +568,7 @@ public partial class MainWindow
         try
         {
             var ffprobe = ResolveFfprobePath(ResolveFfmpegPath());
-            var fallbackDurationMs = _durationMs;
-            var fallbackWidth = vlcWidth;
-            var fallbackHeight = vlcHeight;
-            var info = await MediaInfoService.LoadAsync(file, ffprobe, fallbackDurationMs, fallbackWidth, fallbackHeight, cancellation.Token);
+            var info = await MediaInfoService.LoadAsync(file, ffprobe, _durationMs, vlcWidth, vlcHeight, cancellation.Token);
             if (cancellation.IsCancellationRequested || !string.Equals(file, _currentFile, StringComparison.OrdinalIgnoreCase))
                 return;
 

@@ -25,7 +25,7 @@ public partial class MainWindow
             try
             {
                 _player.Dispose();
-                ((Panel)PrimaryVideoHost).Children.Remove(oldSurface);
+                PrimaryVideoHost.Children.Remove(oldSurface);
             }
             catch { }
 
@@ -51,7 +51,7 @@ public partial class MainWindow
                 RenderTransformOrigin = new Point(.5, .5),
                 RenderTransform = videoTransformGroup
             };
-            ((Panel)PrimaryVideoHost).Children.Insert(0, VideoSurface);
+            PrimaryVideoHost.Children.Insert(0, VideoSurface);
             ApplyVideoColorRangeEffects();
             _player = CreatePrimaryPlayerController(VideoSurface);
 
@@ -72,7 +72,7 @@ public partial class MainWindow
                 oldSurface.MediaFailed -= ComparisonSurface_MediaFailed;
                 oldSurface.Stop();
                 oldSurface.Source = null;
-                ((Panel)ComparisonVideoHost).Children.Remove(oldSurface);
+                ComparisonVideoHost.Children.Remove(oldSurface);
             }
             catch { }
 
@@ -103,7 +103,7 @@ public partial class MainWindow
             ComparisonSurface.MediaOpened += ComparisonSurface_MediaOpened;
             ComparisonSurface.MediaEnded += ComparisonSurface_MediaEnded;
             ComparisonSurface.MediaFailed += ComparisonSurface_MediaFailed;
-            ((Panel)ComparisonVideoHost).Children.Insert(0, ComparisonSurface);
+            ComparisonVideoHost.Children.Insert(0, ComparisonSurface);
             ApplyVideoColorRangeEffects();
             ApplyVisualTransform();
         }
@@ -314,8 +314,8 @@ public partial class MainWindow
             _lastPlaybackCheckpointUtc = DateTime.UtcNow;
             _durationMs = 0;
             // A/B points belong to the previous file; reset them.
-            _aMs = -1;
-            _bMs = -1;
+            _aMs = ABRangeRules.UnsetMs;
+            _bMs = ABRangeRules.UnsetMs;
 
             UpdateFileTitle();
             RefreshMarkerUi();
@@ -379,7 +379,7 @@ public partial class MainWindow
                             ffmpegPath,
                             ResolveFfprobePath(ffmpegPath),
                             _playbackProxyCacheDirectory,
-                            1920,
+                            PlaybackProxyService.PrimaryMaximumEdge,
                             true,
                             proxyCancellation.Token,
                             proxyProgress);
@@ -428,11 +428,11 @@ public partial class MainWindow
             directory = Path.GetFullPath(directory);
             string normalizedCurrentFile = Path.GetFullPath(currentFile);
 
-            bool currentAlreadyMemory = _playlistEntries.Any(entry =>
+            bool currentAlreadyInMemory = _playlistEntries.Any(entry =>
                 string.Equals(entry.FullPath, normalizedCurrentFile, StringComparison.OrdinalIgnoreCase));
             if (string.Equals(_playlistDirectory, directory, StringComparison.OrdinalIgnoreCase)
                 && _playlistEntries.Count > 0
-                && currentAlreadyMemory)
+                && currentAlreadyInMemory)
             {
                 PlaybackDiagnostics.Info("playlist", "cache.reused", ("directory", PlaybackDiagnostics.DescribeDirectory(directory)), ("entries", _playlistEntries.Count), ("sort", _playlistSortMode), ("resort", _appliedPlaylistSortMode != _playlistSortMode || announceSort));
                 if (_appliedPlaylistSortMode == _playlistSortMode && !announceSort)
@@ -450,9 +450,9 @@ public partial class MainWindow
                 return;
             }
 
-            Stopwatch cacheLoadTimestamp = Stopwatch.StartNew();
+            Stopwatch cacheLoadStopwatch = Stopwatch.StartNew();
             PlaylistCacheLoadResult? cacheResult = _playlistCache.TryLoad(directory);
-            double cacheLoadMs = cacheLoadTimestamp.Elapsed.TotalMilliseconds;
+            double cacheLoadMs = cacheLoadStopwatch.Elapsed.TotalMilliseconds;
             bool cacheContainsCurrentFile = cacheResult != null && cacheResult.Entries.Any(entry =>
                 string.Equals(entry.FullPath, normalizedCurrentFile, StringComparison.OrdinalIgnoreCase));
             if (cacheResult != null && cacheResult.IsFresh && cacheContainsCurrentFile)
@@ -533,10 +533,9 @@ public partial class MainWindow
                 await acceleratedScanRequest.WaitAsync(cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
                 long directoryStampBefore = PlaylistCacheStore.GetDirectoryStampUtcTicks(directory);
-                List<PlaylistEntry> scannedEntries = await Task.Run(
+                List<PlaylistEntry> entries = await Task.Run(
                     () => EnumeratePlaylistEntries(directory, cancellationToken),
                     cancellationToken);
-                List<PlaylistEntry> entries = scannedEntries;
                 cancellationToken.ThrowIfCancellationRequested();
                 long directoryStampAfter = PlaylistCacheStore.GetDirectoryStampUtcTicks(directory);
                 bool cacheSaved = false;

@@ -74,11 +74,10 @@ internal static class PlaybackDiagnostics
             }
         }
 
-        var version = AldavelAppVersion.Current;
         Info(
             "app",
             "session.started",
-            ("version", version),
+            ("version", AldavelAppVersion.Current),
             ("runtime", Environment.Version),
             ("os", Environment.OSVersion.VersionString),
             ("x64", Environment.Is64BitProcess));

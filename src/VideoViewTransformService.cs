@@ -40,8 +40,7 @@ internal static class VideoViewTransformService
 
     public static bool CanPan(double zoom, int rotation)
     {
-        var normalizedRotation = NormalizeRotation(rotation);
-        return zoom > 1.0001 || normalizedRotation is 90 or 270;
+        return zoom > 1.0001 || NormalizeRotation(rotation) is 90 or 270;
     }
 
     public static string Describe(VideoViewTransformSnapshot transform)

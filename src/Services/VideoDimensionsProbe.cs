@@ -18,8 +18,7 @@ internal static class VideoDimensionsProbe
         }
         using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(3));
         var quoted = "\"" + sourcePath.Replace("\"", "\\\"") + "\"";
-        ProcessRunResult result;
-        result = Task.Run(() => ExternalProcessRunner.RunAsync(
+        var result = Task.Run(() => ExternalProcessRunner.RunAsync(
             ffprobe,
             "-v error -probesize 4194304 -analyzeduration 2000000 -select_streams v:0 -show_entries stream=width,height -of json " + quoted,
             deadline.Token))
