@@ -8,7 +8,7 @@ namespace GlassVideoPlayer;
 
 /// <summary>
 /// Audio/container engine owned by the Windows UI playback pipeline. The
-/// Rust media engine remains the sole Direct3D frame presenter; this adapter
+/// primary video player remains the sole frame presenter; this adapter
 /// never creates LibVLC video interoperability surfaces.
 /// </summary>
 internal sealed class AudioTrackController : IDisposable
@@ -128,7 +128,7 @@ internal sealed class AudioTrackController : IDisposable
             }
             catch (Exception parseEx)
             {
-                // Rust owns the authoritative analyzer. Audio containers remain
+                // The primary video player owns the authoritative analyzer. Audio containers remain
                 // eligible even if LibVLC declines to synchronously enumerate their tracks.
                 PlaybackDiagnostics.Warning(
                     "audio",
@@ -187,8 +187,8 @@ internal sealed class AudioTrackController : IDisposable
             }
 
             // Keep the LibVLC endpoint muted until the start sequence completes.
-            // This prevents audio preroll output while the Rust engine
-            // owns the Direct3D-presented display clock.
+            // This prevents audio preroll output while the primary video player
+            // owns the presented display clock.
             player.Mute = true;
             player.Volume = 0;
             _ = CompleteStartAsync(generation, Math.Max(0, positionMs), shouldPlay);
@@ -219,7 +219,7 @@ internal sealed class AudioTrackController : IDisposable
                 RefreshTracks();
                 if (!shouldPlay)
                 {
-                    // The Rust SilentAudioClock owns paused playback. LibVLC's
+                    // The primary video player owns paused playback. LibVLC's
                     // endpoint remains muted here.
                     _player.SetPause(true);
                 }
@@ -246,7 +246,7 @@ internal sealed class AudioTrackController : IDisposable
                 ("volume", _desiredVolume));
             // Some decoders publish their audio-track inventory after the first
             // play/pause transition. Re-assert only the selected track; never
-            // restart the decoder or create another Direct3D/video surface.
+            // restart the decoder or create another video surface.
             await Task.Delay(220).ConfigureAwait(false);
             lock (_gate)
             {
