@@ -23,12 +23,10 @@ internal static class ClipExportTools
                 $"-i {Quote(input)} -t {ToFfmpegTime(duration)} -map 0:v:0 -map 0:a? -map_metadata 0 -progress pipe:1 -nostats";
             string exactMp4Options = container == "mp4" ? " -movflags +faststart" : string.Empty;
             return $"{exactPrefix} -c:v libopenh264 -profile:v high -rc_mode quality -q:v 18 " +
-                          $"-pix_fmt yuv420p -c:a aac -b:a 160k{exactMp4Options} {Quote(output)}";
+                   $"-pix_fmt yuv420p -c:a aac -b:a 160k{exactMp4Options} {Quote(output)}";
         }
 
-        string prefix = container == "mp4"
-            ? $"-hide_banner -loglevel error -nostdin -y -ss {ToFfmpegTime(start)} -i {Quote(input)} -t {ToFfmpegTime(duration)}"
-            : $"-hide_banner -loglevel error -nostdin -y -ss {ToFfmpegTime(start)} -i {Quote(input)} -t {ToFfmpegTime(duration)}";
+        string prefix = $"-hide_banner -loglevel error -nostdin -y -ss {ToFfmpegTime(start)} -i {Quote(input)} -t {ToFfmpegTime(duration)}";
 
         string mp4Options = container == "mp4" ? " -movflags +faststart" : string.Empty;
         return $"{prefix} -map 0:v:0 -map 0:a? -map_metadata 0 " +
