@@ -263,8 +263,8 @@ internal sealed class LibVlcMediaEngine : IMediaEngine, IAudioTrackSource, IVide
         var sourceHeight = checked((int)video.Data.Video.Height);
         if ((sourceWidth <= 0 || sourceHeight <= 0) && fallbackSourcePath is not null && VideoDimensionsProbe.TryRead(fallbackSourcePath) is { } probed)
         {
-            sourceWidth = probed.Item1;
-            sourceHeight = probed.Item2;
+            sourceWidth = probed.Width;
+            sourceHeight = probed.Height;
             PlaybackDiagnostics.Info("libvlc", "media.dimensions-fallback", ("width", sourceWidth), ("height", sourceHeight));
         }
         if (sourceWidth <= 0 || sourceHeight <= 0)

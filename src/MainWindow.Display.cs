@@ -545,8 +545,7 @@ public partial class MainWindow : Window
     {
         var presentation = (visible, _isFullscreen, _comparisonActive, _comparisonViewMode);
         if (!immediate && _lastControlPresentation is { } previousPresentation &&
-            previousPresentation.Item1 == presentation.Item1 && previousPresentation.Item2 == presentation.Item2 &&
-            previousPresentation.Item3 == presentation.Item3 && previousPresentation.Item4 == presentation.Item4)
+            previousPresentation == presentation)
         {
             return;
         }
